@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.ComponentModel.Design; // DESIGNER
 
-using EkRtf;
 using EkRtfBase;
 using EkRtfStream;
 using EkFuncListForm;

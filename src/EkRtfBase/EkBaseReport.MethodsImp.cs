@@ -109,7 +109,7 @@ namespace EkRtfBase
 			if (VarList.ContainsKey(varname))
 				throw new Exception("Can't add report variable " + Name + " - variable already exists");
 			
-            VarList.Add(varname,new EkReportVariable(this,varname,Value,EkRtfCons.EkDataType.dtString));
+            VarList.Add(varname,new EkReportVariable(this,varname,Value,EkRtfCons.EkDataType.ekdtString));
 		}
 
 		public void CreateVar(string Name, 
@@ -134,7 +134,7 @@ namespace EkRtfBase
 				}
 			}
 
-			VarList.Add(varname,new EkReportVariable(this, varname, S,EkRtfCons.EkDataType.dtNumber));
+			VarList.Add(varname,new EkReportVariable(this, varname, S,EkRtfCons.EkDataType.ekdtNumber));
 		}
 
 		public void CreateVar(string Name, 
@@ -146,8 +146,8 @@ namespace EkRtfBase
 				throw new Exception("Can't add report variable " + Name + " - variable already exists");
 
 			// IgnoreTime stores only the date part, using the date-only variable string.
-			if (IgnoreTime)VarList.Add(varname,new EkReportVariable(this, varname, EkRtfBase.DateToVarStr(Value),EkRtfCons.EkDataType.dtDate)); else
-				VarList.Add(varname,new EkReportVariable(this, varname, EkRtfBase.DateTimeToVarStr(Value),EkRtfCons.EkDataType.dtDate));
+			if (IgnoreTime)VarList.Add(varname,new EkReportVariable(this, varname, EkRtfBase.DateToVarStr(Value),EkRtfCons.EkDataType.ekdtDateTime)); else
+				VarList.Add(varname,new EkReportVariable(this, varname, EkRtfBase.DateTimeToVarStr(Value),EkRtfCons.EkDataType.ekdtDateTime));
 		}
 
 		public void CreateVar(string Name, 
@@ -161,10 +161,10 @@ namespace EkRtfBase
 			// values later does not change variables already created.
 			if (Value)
                 VarList.Add(varname, new EkReportVariable(this, varname, 
-                                                        FTrueValue, EkRtfCons.EkDataType.dtBool));
+                                                        FTrueValue, EkRtfCons.EkDataType.ekdtBoolean));
 			else 
                 VarList.Add(varname, new EkReportVariable(this, varname, 
-                                                        FFalseValue, EkRtfCons.EkDataType.dtBool));
+                                                        FFalseValue, EkRtfCons.EkDataType.ekdtBoolean));
 		}
 
 		public void FreeVar(string Name)

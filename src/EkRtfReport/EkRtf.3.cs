@@ -61,13 +61,13 @@ namespace EkRtfReport
                 }
 
                 // With no OnCalculate handler attached, UDFResult keeps the value it came in with.
-                if (UDFList.Functions[udfnumber].OnCalculate != null)
+                if (UDFList.Functions[udfnumber].get_OnCalculate() != null)
                 {
                     EkUDFEventArgs e = new EkUDFEventArgs();
                     e.Args = Args;
                     e.ArgCount = ArgCount;
                     e.UDFResult = UDFResult;
-                    UDFList.Functions[udfnumber].OnCalculate(this, e);
+                    UDFList.Functions[udfnumber].get_OnCalculate()(this, e);
 
                     // The handler may replace e.UDFResult, so it is copied back through the ref
                     // parameter.

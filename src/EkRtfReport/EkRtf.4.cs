@@ -1,11 +1,6 @@
 using EkRtfCons;
 using EkRtfBase;
-using EkRtfCollections;
-using EkRtfGlobVar;
-using EkRtfRFonts;
-using EkRtfRInfo;
 using EkRtfStream;
-using EkRtfForms;
 using System;
 using System.Windows.Forms;
 using System.Drawing;
@@ -21,8 +16,7 @@ namespace EkRtfReport
     /// Report component that writes field values, variables, constants, user-defined function
     /// results and pictures into the RTF output stream as template commands are read.
     /// </summary>
-    [ToolboxItem(true)]
-    public class EkRtf : EkBaseRTFReport
+    public partial class EkRtf : EkBaseRTFReport
     {
 
         /// <summary>

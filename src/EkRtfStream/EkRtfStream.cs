@@ -1,5 +1,4 @@
 using System;
-using EkRtf;
 using EkRtfBase;
 
 namespace EkRtfStream {
@@ -170,6 +169,140 @@ namespace EkRtfStream {
 
         public virtual void Destroy() {
             Dispose();
+        }
+    }
+}
+
+namespace EkRtfStream {
+    /// <summary>
+    /// Inserts an RTF document into the report's output: its body is copied keyword by keyword
+    /// (kwtable says what each keyword does), its fonts, colours and styles join the report's
+    /// tables and its references are renumbered.
+    /// </summary>
+    public class EkRtfStream {
+        const EKkwActionMethod S = EKkwActionMethod.amSave;
+        const EKkwActionMethod C = EKkwActionMethod.amSaveChange;
+        const EKkwActionMethod B = EKkwActionMethod.amSkipBlock;
+
+        public static readonly TEKkwAction[] kwtable = SortTable(new TEKkwAction[] {
+            new TEKkwAction("\\deff", EKkwActionMethod.amSkipRun, 1),
+            new TEKkwAction("\\fonttbl", EKkwActionMethod.amReadBlockRun, 2),
+            new TEKkwAction("\\colortbl", EKkwActionMethod.amReadBlockRun, 4),
+            new TEKkwAction("\\stylesheet", EKkwActionMethod.amReadBlockRun, 5),
+            new TEKkwAction("\\f", C, 6), new TEKkwAction("\\cb", C, 7),
+            new TEKkwAction("\\cf", C, 8), new TEKkwAction("\\chcbpat", C, 8), new TEKkwAction("\\chcfpat", C, 8),
+            new TEKkwAction("\\brdrcf", C, 8), new TEKkwAction("\\cbpat", C, 8), new TEKkwAction("\\cfpat", C, 8),
+            new TEKkwAction("\\ulc", C, 8),
+            new TEKkwAction("\\s", C, 9), new TEKkwAction("\\cs", C, 10), new TEKkwAction("\\ds", C, 11),
+            new TEKkwAction("\\plain", C, 12), new TEKkwAction("\\highlight", C, 13), new TEKkwAction("\\row", C, 14),
+            new TEKkwAction("\\pnf", C, 15), new TEKkwAction("\\pard", C, 16),
+            new TEKkwAction("\\clcbpat", C, 17), new TEKkwAction("\\clcfpat", C, 17),
+            new TEKkwAction("\\trcbpat", C, 17), new TEKkwAction("\\trcfpat", C, 17),
+            new TEKkwAction("\\par", EKkwActionMethod.amSaveRun, 18), new TEKkwAction("\\ts", C, 19),
+            new TEKkwAction("\\sect", EKkwActionMethod.amSkipInTable, 0), new TEKkwAction("\\sectd", EKkwActionMethod.amSkipInTable, 0),
+            new TEKkwAction("\\page", EKkwActionMethod.amSkipInTable, 0), new TEKkwAction("\\column", EKkwActionMethod.amSkipInTable, 0),
+            new TEKkwAction("\\info", B, 0), new TEKkwAction("\\header", B, 0), new TEKkwAction("\\footer", B, 0),
+            new TEKkwAction("\\headerl", B, 0), new TEKkwAction("\\headerr", B, 0), new TEKkwAction("\\headerf", B, 0),
+            new TEKkwAction("\\footerl", B, 0), new TEKkwAction("\\footerr", B, 0), new TEKkwAction("\\footerf", B, 0),
+            new TEKkwAction("\\listtable", B, 0), new TEKkwAction("\\listoverridetable", B, 0), new TEKkwAction("\\rsidtbl", B, 0),
+            new TEKkwAction("\\generator", B, 0), new TEKkwAction("\\xmlnstbl", B, 0), new TEKkwAction("\\latentstyles", B, 0),
+            new TEKkwAction("\\themedata", B, 0), new TEKkwAction("\\colorschememapping", B, 0), new TEKkwAction("\\datastore", B, 0),
+            new TEKkwAction("\\mmathpr", B, 0), new TEKkwAction("\\pgdsctbl", B, 0), new TEKkwAction("\\revtbl", B, 0),
+            new TEKkwAction("\\filetbl", B, 0), new TEKkwAction("\\userprops", B, 0), new TEKkwAction("\\docvar", B, 0),
+            new TEKkwAction("\\wgrffmtfilter", B, 0), new TEKkwAction("\\defchp", B, 0), new TEKkwAction("\\defpap", B, 0),
+            new TEKkwAction("\\fchars", B, 0), new TEKkwAction("\\lchars", B, 0), new TEKkwAction("\\pnseclvl", B, 0),
+            new TEKkwAction("\\ftnsep", B, 0), new TEKkwAction("\\ftnsepc", B, 0), new TEKkwAction("\\aftnsep", B, 0),
+            new TEKkwAction("\\aftnsepc", B, 0), new TEKkwAction("\\xmlopen", B, 0), new TEKkwAction("\\xmlclose", B, 0),
+            new TEKkwAction("\\bkmkstart", B, 0), new TEKkwAction("\\bkmkend", B, 0), new TEKkwAction("\\panose", B, 0),
+            new TEKkwAction("\\falt", B, 0), new TEKkwAction("\\shppict", S, 0), new TEKkwAction("\\nonshppict", B, 0),
+            new TEKkwAction("\\b", S, 0), new TEKkwAction("\\i", S, 0), new TEKkwAction("\\ul", S, 0),
+            new TEKkwAction("\\uld", S, 0), new TEKkwAction("\\uldb", S, 0), new TEKkwAction("\\ulw", S, 0),
+            new TEKkwAction("\\ulnone", S, 0), new TEKkwAction("\\strike", S, 0), new TEKkwAction("\\striked", S, 0),
+            new TEKkwAction("\\caps", S, 0), new TEKkwAction("\\scaps", S, 0), new TEKkwAction("\\v", S, 0),
+            new TEKkwAction("\\sub", S, 0), new TEKkwAction("\\super", S, 0), new TEKkwAction("\\nosupersub", S, 0),
+            new TEKkwAction("\\up", S, 0), new TEKkwAction("\\dn", S, 0), new TEKkwAction("\\fs", S, 0),
+            new TEKkwAction("\\expnd", S, 0), new TEKkwAction("\\expndtw", S, 0), new TEKkwAction("\\kerning", S, 0),
+            new TEKkwAction("\\lang", S, 0), new TEKkwAction("\\langfe", S, 0), new TEKkwAction("\\noproof", S, 0),
+            new TEKkwAction("\\u", S, 0), new TEKkwAction("\\uc", S, 0), new TEKkwAction("\\tab", S, 0),
+            new TEKkwAction("\\line", S, 0), new TEKkwAction("\\emdash", S, 0), new TEKkwAction("\\endash", S, 0),
+            new TEKkwAction("\\bullet", S, 0), new TEKkwAction("\\lquote", S, 0), new TEKkwAction("\\rquote", S, 0),
+            new TEKkwAction("\\ldblquote", S, 0), new TEKkwAction("\\rdblquote", S, 0), new TEKkwAction("\\emspace", S, 0),
+            new TEKkwAction("\\enspace", S, 0), new TEKkwAction("\\ltrch", S, 0), new TEKkwAction("\\rtlch", S, 0),
+            new TEKkwAction("\\ltrpar", S, 0), new TEKkwAction("\\rtlpar", S, 0), new TEKkwAction("\\af", S, 0),
+            new TEKkwAction("\\ql", S, 0), new TEKkwAction("\\qr", S, 0), new TEKkwAction("\\qc", S, 0),
+            new TEKkwAction("\\qj", S, 0), new TEKkwAction("\\li", S, 0), new TEKkwAction("\\ri", S, 0),
+            new TEKkwAction("\\fi", S, 0), new TEKkwAction("\\lin", S, 0), new TEKkwAction("\\rin", S, 0),
+            new TEKkwAction("\\sb", S, 0), new TEKkwAction("\\sa", S, 0), new TEKkwAction("\\sl", S, 0),
+            new TEKkwAction("\\slmult", S, 0), new TEKkwAction("\\keep", S, 0), new TEKkwAction("\\keepn", S, 0),
+            new TEKkwAction("\\widctlpar", S, 0), new TEKkwAction("\\nowidctlpar", S, 0), new TEKkwAction("\\tx", S, 0),
+            new TEKkwAction("\\tqr", S, 0), new TEKkwAction("\\tqc", S, 0), new TEKkwAction("\\tqdec", S, 0),
+            new TEKkwAction("\\intbl", S, 0), new TEKkwAction("\\cell", S, 0), new TEKkwAction("\\trowd", S, 0),
+            new TEKkwAction("\\trgaph", S, 0), new TEKkwAction("\\trleft", S, 0), new TEKkwAction("\\trrh", S, 0),
+            new TEKkwAction("\\trql", S, 0), new TEKkwAction("\\trqc", S, 0), new TEKkwAction("\\trqr", S, 0),
+            new TEKkwAction("\\cellx", S, 0), new TEKkwAction("\\clvertalt", S, 0), new TEKkwAction("\\clvertalc", S, 0),
+            new TEKkwAction("\\clvertalb", S, 0), new TEKkwAction("\\clbrdrt", S, 0), new TEKkwAction("\\clbrdrb", S, 0),
+            new TEKkwAction("\\clbrdrl", S, 0), new TEKkwAction("\\clbrdrr", S, 0), new TEKkwAction("\\trbrdrt", S, 0),
+            new TEKkwAction("\\trbrdrb", S, 0), new TEKkwAction("\\trbrdrl", S, 0), new TEKkwAction("\\trbrdrr", S, 0),
+            new TEKkwAction("\\trbrdrh", S, 0), new TEKkwAction("\\trbrdrv", S, 0), new TEKkwAction("\\brdrs", S, 0),
+            new TEKkwAction("\\brdrdb", S, 0), new TEKkwAction("\\brdrth", S, 0), new TEKkwAction("\\brdrsh", S, 0),
+            new TEKkwAction("\\brdrdot", S, 0), new TEKkwAction("\\brdrhair", S, 0), new TEKkwAction("\\brdrw", S, 0),
+            new TEKkwAction("\\brdrnone", S, 0), new TEKkwAction("\\brdrt", S, 0), new TEKkwAction("\\brdrb", S, 0),
+            new TEKkwAction("\\brdrl", S, 0), new TEKkwAction("\\brdrr", S, 0), new TEKkwAction("\\brsp", S, 0),
+            new TEKkwAction("\\pict", S, 0), new TEKkwAction("\\picw", S, 0), new TEKkwAction("\\pich", S, 0),
+            new TEKkwAction("\\picwgoal", S, 0), new TEKkwAction("\\pichgoal", S, 0), new TEKkwAction("\\picscalex", S, 0),
+            new TEKkwAction("\\picscaley", S, 0), new TEKkwAction("\\pngblip", S, 0), new TEKkwAction("\\jpegblip", S, 0),
+            new TEKkwAction("\\emfblip", S, 0), new TEKkwAction("\\wmetafile", S, 0), new TEKkwAction("\\dibitmap", S, 0),
+            new TEKkwAction("\\wbitmap", S, 0), new TEKkwAction("\\blipuid", S, 0), new TEKkwAction("\\bin", S, 0),
+            new TEKkwAction("\\field", S, 0), new TEKkwAction("\\fldinst", S, 0), new TEKkwAction("\\fldrslt", S, 0),
+            new TEKkwAction("\\pntext", S, 0), new TEKkwAction("\\pn", S, 0), new TEKkwAction("\\pnlvlblt", S, 0),
+            new TEKkwAction("\\pnlvlbody", S, 0), new TEKkwAction("\\pnindent", S, 0), new TEKkwAction("\\pntxtb", S, 0),
+            new TEKkwAction("\\pndec", S, 0), new TEKkwAction("\\pnstart", S, 0), new TEKkwAction("\\ls", S, 0),
+            new TEKkwAction("\\ilvl", S, 0), new TEKkwAction("\\outlinelevel", S, 0), new TEKkwAction("\\shading", S, 0),
+            new TEKkwAction("\\chshdng", S, 0), new TEKkwAction("\\cfpat", C, 8)
+        });
+
+        static TEKkwAction[] SortTable(TEKkwAction[] t) {
+            Array.Sort(t, (a, b) => string.Compare(a.n, b.n));
+            int k = 0;
+            for (int i = 0; i < t.Length; i++)
+                if (k == 0 || string.Compare(t[k - 1].n, t[i].n) != 0) t[k++] = t[i];
+            Array.Resize(ref t, k);
+            return t;
+        }
+
+        /// <summary>
+        /// Copies the RTF document in s into Out; with DropLastPar the fragment's last paragraph
+        /// mark is left out.
+        /// </summary>
+        static void Insert(EkBaseRTFReport Report, System.IO.Stream Out, string s, bool DropLastPar) {
+            byte[] src = System.Text.Encoding.GetEncoding(28591).GetBytes(s ?? "");
+            EkStream es = new EkStream(Report, new System.IO.MemoryStream(src));
+            try {
+                es.OutStream = Out;
+                es.Process();
+                es.Write("");
+                if (DropLastPar && es.FLastParPosition > -1) {
+                    long end = Out.Position;
+                    long after = es.FLastParPosition + 4 + es.FLastParDelimeter.Length;
+                    byte[] rest = new byte[end - after];
+                    Out.Position = after;
+                    Out.Read(rest, 0, rest.Length);
+                    Out.Position = es.FLastParPosition;
+                    Out.Write(rest, 0, rest.Length);
+                    Out.SetLength(Out.Position);
+                }
+            }
+            finally {
+                es.Dispose();
+            }
+        }
+
+        public static void InsertRtfMemo(EkBaseRTFReport Report, System.IO.Stream Out, ref string s) {
+            Insert(Report, Out, s, false);
+        }
+
+        public static void InsertRtfMemoPar(EkBaseRTFReport Report, System.IO.Stream Out, ref string s) {
+            Insert(Report, Out, s, true);
         }
     }
 }

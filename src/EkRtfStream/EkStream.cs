@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Windows.Forms;
 
-using EkBaseTypes;
 using EkRtfBase;
 
 namespace EkRtfStream
