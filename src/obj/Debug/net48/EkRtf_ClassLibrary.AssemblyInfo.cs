@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("EkRtf_ClassLibrary")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+0cc9ddffe0734f912019273017d8f69830142fbe")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+ff7acc0082755b6ae6f194b25162353b14c32632")]
 [assembly: System.Reflection.AssemblyProductAttribute("EkRtf_ClassLibrary")]
 [assembly: System.Reflection.AssemblyTitleAttribute("EkRtf_ClassLibrary")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
