@@ -112,13 +112,13 @@ namespace EkFunc
 		{
 			// The name is trimmed first, so " f " and "f" count as the same name.
 			Value = Value.Trim();
-			// An unchanged name returns early, so a function is never reported as a duplicate of
-			// itself.
+			// An unchanged name returns early; a change of case only is not checked against the
+			// list, so a function is never reported as a duplicate of itself.
 			if (string.Compare(FName, Value) == 0)
 				return;
 			// The uniqueness check runs before the syntax check. An empty name skips both the
 			// uniqueness and syntax checks.
-			if (FOwnerCollection != null)
+			if (FOwnerCollection != null && string.Compare(FName, Value, true) != 0)
 				FOwnerCollection.CheckExceptionExistingName(Value);
 			if ((string.Compare(Value, "") > 0) && !this.CheckName(Value))
 				throw new Exception("Illegal function name " + Value);
