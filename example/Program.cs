@@ -2,13 +2,16 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.IO;
+using EkFunc;
+using EkRtfBase;
+using EkRtfCons;
 using EkRtfReport;
 
 namespace Example
 {
 	/// <summary>
-	/// Fills template.rtf with report variables and a table of orders and writes the RTF file
-	/// named on the command line.
+	/// Fills template.rtf with report variables, a table of orders and a user-defined function
+	/// (VAT) and writes the RTF file named on the command line.
 	/// </summary>
 	static class Program
 	{
@@ -32,6 +35,17 @@ namespace Example
 			report.CreateVar("Customer", "Ann Smith");
 			report.CreateVar("Date", new DateTime(2026, 12, 14), true);
 			report.ReportData.Add("O", orders);
+
+			// VAT(x): 20 % of a number, called from the template as \VAT(Total)\.
+			EkUDF vat = new EkUDF();
+			vat.FunctionName = "VAT";
+			vat.ArgMaxCount = 1;
+			vat.ArgMinCount = 1;
+			vat.OnCalculate += (sender, e) =>
+				((EkReportVariable)e.UDFResult).AsFloat = ((EkReportVariable)e.Args[0]).AsFloat * 0.2;
+			EkUDFList functions = new EkUDFList();
+			functions.Functions.Add(vat);
+			report.UDFList = functions;
 			report.Execute();
 			Console.WriteLine("Written " + args[0]);
 			return 0;
