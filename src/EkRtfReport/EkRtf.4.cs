@@ -1343,8 +1343,8 @@ namespace EkRtfReport
                                     {
                                         WritePictureEMF((Image)ReturnVar, ref R.fmt);
                                     }
-                                    wr(R.sout);
                                 }
+                                wr(R.sout);
 								break;
 							}
 						case EkUDFResultType.udfrMemoryStream:

@@ -62,10 +62,12 @@ namespace EkRtf.Tests
 		[InlineData("\\\\Pair(Q)\\\\", "Illegal function use: Pair(Q) - report variable Q not found")]
 		[InlineData("\\\\Pair()\\\\", "Illegal function use: Pair() - number of arguments is less than minimum required")]
 		[InlineData("\\\\Pair(N,N,N)\\\\", "Illegal function use: Pair(N,N,N) - number of arguments is more than maximum allowed")]
+		[InlineData("\\\\NUMBER(Memo(),2)\\\\", "Format function NUMBER doesn't conform to it's expression: Memo()")]
 		public void RefusesBadCalls(string body, string message)
 		{
 			EkUDFList list = new EkUDFList();
 			Udf(list, "Pair", 1, 2, EkUDFResultType.udfrEkReportVariable, (s, e) => { });
+			Udf(list, "Memo", 0, 0, EkUDFResultType.udfrMemoryStream, (s, e) => { });
 			var r = Report(list, body);
 			Exception ex = Assert.Throws<Exception>(() => Rtf.Run(r));
 			Assert.Equal(message, ex.Message);
@@ -84,9 +86,11 @@ namespace EkRtf.Tests
 				((MemoryStream)e.UDFResult).Write(b, 0, b.Length);
 			});
 			Udf(list, "Nothing", 0, 1, EkUDFResultType.udfrNil, (s, e) => calls++);
-			string s = Rtf.Run(Report(list, "[\\\\NUMBER(Twice(N),2)\\\\][\\\\Memo()\\\\][\\\\Nothing(N)\\\\]"));
-			Assert.Contains("2,469.00][{\\b bold}][]\\par", s);
-			Assert.Equal(1, calls);
+			// An Image result left null writes no picture, but the field's own codes still follow.
+			Udf(list, "NoPic", 0, 0, EkUDFResultType.udfrImage, (s, e) => calls++);
+			string s = Rtf.Run(Report(list, "[\\\\NUMBER(Twice(N),2)\\\\][\\\\Memo()\\\\][\\\\Nothing(N)\\\\]{\\b [\\\\NoPic()\\b0\\\\]}"));
+			Assert.Contains("2,469.00][{\\b bold}][]{\\b [\\b0 ]}\\par", s);
+			Assert.Equal(2, calls);
 			Rtf.Balanced(s);
 		}
 
@@ -124,6 +128,8 @@ namespace EkRtf.Tests
 			ex = Assert.Throws<Exception>(() => half.FunctionName = " twice ");
 			Assert.Equal("User defined function with name twice already exists", ex.Message);
 			Assert.Equal("Half", half.FunctionName);
+			ex = Assert.Throws<Exception>(() => half.FunctionName = "1a");
+			Assert.Equal("Illegal function name 1a", ex.Message);
 			twice.FunctionName = "TWICE";
 			Assert.Equal("TWICE", twice.FunctionName);
 
