@@ -67,8 +67,7 @@ namespace EkRtfReport
 			// The opening if has already been read, so the walk starts one level deep. Nested ifs
 			// raise the level and end-ifs lower it.
 			tmpLevel = 1;
-			// When the next item is an end-if, the loop exits before the item is read.
-			while (CmLastId != ItemEndIf && tmpLevel > 0) {
+			while (tmpLevel > 0) {
 				CmReadItemInfo();
 				switch (CmLastId) {
 					case ItemBlockStart:
@@ -349,7 +348,7 @@ namespace EkRtfReport
 			rc = new EkRowContent();
 			tmpBalance = CountStringBalanceEmp(MPar);
 			tmpLevel = 1;
-			while (CmLastId != ItemEndScan && tmpLevel > 0) {
+			while (tmpLevel > 0) {
 				CmReadItemInfo();
 				switch (CmLastId) {
 					case ItemBlockStart:

@@ -458,6 +458,9 @@ namespace EkRtfReport
 								get_OnScanBefore()(Scs.CurrentScanInfo);
 							}
 
+							// The dataset is positioned on the first record before the NoEof test
+							// and OnScanRecord, so the handler sees record one.
+							Scs.GoFirst();
 							// A scan marked NoEof with no records produces no output at all. The
 							// whole block is skipped and only OnScanEof is raised.
 							if (Scs.CurrentScanInfo.NoEof && (!Scs.NotEof()))
@@ -472,9 +475,6 @@ namespace EkRtfReport
 							else
 							{
 								wr(fldname);
-								// The dataset is positioned on the first record before
-								// OnScanRecord, so the handler sees record one.
-								Scs.GoFirst();
 								Scs.CurrentScanInfo.IsCompleted = false;
 								if ((null != get_OnScanRecord()))
 								{
