@@ -890,6 +890,7 @@ namespace EkRtfBase
                     f.Write(FieldContent.fmt.NDtStr);
                     f.Write(i);
                     break;
+				case 6:
 				case 10:
 					case 11:
                     f.Write(i);
@@ -912,8 +913,7 @@ namespace EkRtfBase
 
         /// <summary>
         /// Rewrites the trailing NField, type and Defined slots of a saved field. The +8 skips the
-        /// 4 string indexes, the format number, 2 format slots and ftype. This is valid only for
-        /// formats that wrote their two format slots.
+        /// 4 string indexes, the format number, 2 format slots and ftype.
         /// </summary>
         protected internal virtual void CmUpdateField(int n, EkRcTypes tp, bool defined)
         {
@@ -963,6 +963,7 @@ namespace EkRtfBase
                     fc.fmt.NDtStr = (int)f.Read();
                     f.Read();
                     break;
+				case 6:
 				case 10:
 					case 11:
                     f.Read();

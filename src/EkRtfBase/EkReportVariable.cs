@@ -8,7 +8,7 @@ namespace EkRtfBase
 	/// <summary>
 	/// A report variable. Its value is kept as text: numbers with '.', dates as {YYYY-MM-DD} or
 	/// {YYYY-MM-DD,hh:mm:ss:fff}, booleans as the report's TrueValue or FalseValue. Each As*
-	/// setter also sets DataType.
+	/// setter also sets DataType. AsString of a date leaves out a time of 00:00:00.
 	/// </summary>
 	public class EkReportVariable
 	{
@@ -67,7 +67,7 @@ namespace EkRtfBase
 					case EkDataType.ekdtNumber:
 						return AsFloat.ToString("R", CultureInfo.InvariantCulture);
 					case EkDataType.ekdtDateTime:
-						if (IsDateLiteral && FValue.Length < 25) return AsDate.ToShortDateString();
+						if (AsDateTime.TimeOfDay == TimeSpan.Zero) return AsDate.ToShortDateString();
 						return AsDateTime.ToString();
 				}
 				return FValue;

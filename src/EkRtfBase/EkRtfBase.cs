@@ -102,12 +102,13 @@ namespace EkRtfBase
 
         /// <summary>
         /// n1 is 1-based, and len is cut at the end of the string. Copy("abcdef", 5, 4) gives "ef".
-        /// Null or empty input gives "".
+        /// Null or empty input, a start past the end or a count below 1 gives "".
         /// </summary>
         public static string Copy(string s, int n1, int len)
         {
             int l = s != null ? s.Length : 0;
-            if (l == 0) return "";
+            if (n1 < 1) n1 = 1;
+            if (l == 0 || n1 > l || len < 1) return "";
             if ((n1 - 1 + len) > l)
             {
                 len = l - (n1 - 1);
@@ -308,24 +309,20 @@ namespace EkRtfBase
         }
 
         /// <summary>
-        /// Width &lt; 1 means 18. Width 8 with Decimals 2 builds the format "00000.00", so 3.14159
-        /// becomes "00003.14". A minus sign adds to the width. Always returns 0.
+        /// Width &lt; 1 means 18. The number is padded on the left with blanks to Width, so Width 8
+        /// with Decimals 2 turns 3.14159 into "    3.14". Always returns 0.
         /// </summary>
         internal static int ProcStr(double X, int Width, int Decimals, ref string S)
         {
             if (Width < 1) Width = 18;
             if (Decimals < 0) Decimals = 0;
 
-            string sF = "";
-            int iW = Width;
+            string sF = "0";
             if (Decimals > 0)
             {
-                sF = '.' + StringOfChar('0', Decimals);
-                iW = Width - (Decimals + 1);
-                if (iW < 0) iW = 0;
+                sF = sF + '.' + StringOfChar('0', Decimals);
             }
-            if (iW > 0) sF = StringOfChar('0', iW) + sF;
-            S = X.ToString(sF);
+            S = X.ToString(sF).PadLeft(Width);
 
             return 0;
         }

@@ -731,7 +731,7 @@ namespace EkRtfReport
             // Both parts pass through txt2rtf so that RTF control characters are escaped. soutrtf
             // is appended after the field.
             wr("{\\field{\\*\\fldinst {\\lang" + strlng + " HYPERLINK \"" 
-                + txt2rtf(urlpart) + "\" }}'{\\fldrslt \\lang" + strlng + " " 
+                + txt2rtf(urlpart) + "\" }}{\\fldrslt \\lang" + strlng + " " 
                 + txt2rtf(captionpart) + "}}" + soutrtf);
     	}
         /// <summary>
