@@ -196,6 +196,7 @@ namespace EkRtf.Tests
 		[InlineData("NOW(1)", "Illegal function use: NOW(1) - number of arguments is more than maximum allowed")]
 		[InlineData("N+FOO(S)", "Function not found: FOO(S)")]
 		[InlineData("Q+1", "Illegal function use: Q+1 - report variable Q not found")]
+		[InlineData("1:=N", "Illegal expression: 1:=N - variable identifier expected as a left argument of operation \":=\"")]
 		[InlineData("EOF(Q)", "Illegal function use: EOF(Q) - dataset alias not found: Q")]
 		public void ExpressionErrorsEndExecute(string field, string message)
 		{
