@@ -988,8 +988,7 @@ namespace EkRtfBase
 
         protected internal virtual void CmSaveExprBeginItem(EkRowContent FieldContent, bool InDocument, bool IsManage, int ScanNum)
         {
-            // Like CmSaveField, plus InDocument, IsManage and ScanNum. This case table has no 10
-            // and 11, so those formats write no format slots.
+            // Like CmSaveField, plus InDocument, IsManage and ScanNum.
             CmSaveItemInfo(-13, 14, Pnt); //12 + 2 for booleans
             EkCmArrayList f = CmStream;
             int idx = CmStoreString(ref FieldContent.stestf);
@@ -1020,6 +1019,11 @@ namespace EkRtfBase
                     break;
                 case 9: 
                     f.Write(FieldContent.fmt.NDtStr);
+                    f.Write(i);
+                    break;
+                case 10:
+                case 11:
+                    f.Write(i);
                     f.Write(i);
                     break;
             }
@@ -1072,6 +1076,11 @@ namespace EkRtfBase
                     break;
                 case 9: 
                     fc.fmt.NDtStr = (int)f.Read();
+                    f.Read();
+                    break;
+                case 10:
+                case 11:
+                    f.Read();
                     f.Read();
                     break;
             }

@@ -438,8 +438,7 @@ namespace EkRtfReport
 						break;
 					}
 					case 11: {
-						// Format 11 calls ToString on the value without a null check.
-						s = ReportData[DataIndex].GetItemByIndex(FieldIndex).ToString();
+						s = Convert.ToString(ReportData[DataIndex].GetItemByIndex(FieldIndex));
 						try {
 							// eoKeepFrtfPar selects InsertRtfMemo over InsertRtfMemoPar for
 							// inserting the memo's RTF.

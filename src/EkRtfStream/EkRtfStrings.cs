@@ -108,6 +108,7 @@ namespace EkRtfStream
 				if (c == '\\')
 				{
 					i++;
+					if (i < Entry.Length && !Char.IsLetter(Entry[i])) continue;
 					while (i < Entry.Length && (Char.IsLetterOrDigit(Entry[i]) || Entry[i] == '-')) i++;
 					if (i < Entry.Length && Entry[i] != ' ') i--;
 					continue;
@@ -136,10 +137,47 @@ namespace EkRtfStream
 				if (n > max) max = n;
 			}
 			if (pos < 0) return true;
-			string entry = Entry.Substring(0, pos) + (max + 1).ToString() + Entry.Substring(pos + len);
+			string entry = Renumber(Entry.Substring(0, pos) + (max + 1).ToString() + Entry.Substring(pos + len));
 			AddRepl(old, max + 1);
 			FAdded.Add(styles.Add(entry));
 			return true;
+		}
+
+		static readonly string[] FontWords = { "f", "af", "pnf" };
+		static readonly string[] ColorWords = { "cf", "cb", "highlight", "chcbpat", "chcfpat", "cbpat", "cfpat",
+			"brdrcf", "ulc", "pncf", "clcbpat", "clcfpat", "trcbpat", "trcfpat", "tscellcbpat", "tscellcfpat" };
+
+		/// <summary>
+		/// A style entry with its font and colour numbers turned into the report's.
+		/// </summary>
+		internal string Renumber(string Entry)
+		{
+			StringBuilder sb = new StringBuilder();
+			int i = 0;
+			while (i < Entry.Length)
+			{
+				int b = i + 1, e = b;
+				if (Entry[i] != '\\' || b >= Entry.Length || !Char.IsLetter(Entry[b]))
+				{
+					int n = (Entry[i] == '\\' && b < Entry.Length) ? 2 : 1;
+					sb.Append(Entry, i, n);
+					i += n;
+					continue;
+				}
+				while (e < Entry.Length && Char.IsLetter(Entry[e])) e++;
+				string w = Entry.Substring(b, e - b);
+				int d = e;
+				while (d < Entry.Length && Char.IsDigit(Entry[d])) d++;
+				sb.Append(Entry, i, e - i);
+				if (d > e && Array.IndexOf(FontWords, w) > -1)
+					sb.Append(FOwnerStream.FontTable.Old2New(Convert.ToInt32(Entry.Substring(e, d - e))));
+				else if (d > e && Array.IndexOf(ColorWords, w) > -1)
+					sb.Append(FOwnerStream.ColorTable.Old2New(Convert.ToInt32(Entry.Substring(e, d - e))));
+				else
+					sb.Append(Entry, e, d - e);
+				i = d;
+			}
+			return sb.ToString();
 		}
 
 		static readonly string[] LinkWords = { "\\sbasedon", "\\snext", "\\slink" };

@@ -778,6 +778,7 @@ namespace EkRtfStream
 			bool result = true;
 			if (proc == 18)
 			{
+				Write("");
 				FLastParPosition = FOutStream.Position;
 				FLastParDelimeter = FLastDelimeter;
 				Write("\\par" + FLastDelimeter);
