@@ -565,14 +565,20 @@ namespace EkRtfBase
 			foreach (string s in RTFDocInfo) wr(s);
 		}
 
+		/// <summary>
+		/// A colour table or stylesheet that the template lacks follows the font table when
+		/// inserted RTF or image borders gave it entries.
+		/// </summary>
 		protected internal void OutFontTable()
 		{
 			wr(RTFFont.Text);
+			if (!IsColorTable) OutColorTable();
 		}
 
 		protected internal void OutColorTable()
 		{
-			wr(RTFColor.Text);
+			if (IsColorTable || RTFColor.Count > 0) wr(RTFColor.Text);
+			if (!IsStyle && RTFStyle.Count > 0) OutStyle();
 		}
 
 		protected internal void OutStyle()

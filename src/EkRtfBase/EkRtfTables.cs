@@ -117,6 +117,8 @@ namespace EkRtfBase
 			string s = Normalize(Entry);
 			int i = FEntries.IndexOf(s);
 			if (i > -1) return i;
+			// A table begun here starts with the automatic colour, as a template's does.
+			if (FEntries.Count == 0) FEntries.Add("");
 			return FEntries.Add(s);
 		}
 

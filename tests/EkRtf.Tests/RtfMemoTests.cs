@@ -94,6 +94,18 @@ namespace EkRtf.Tests
 		}
 
 		[Fact]
+		public void AddsTheTablesATemplateLacks()
+		{
+			string memo = "{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fnil\\fcharset0 Courier New;}}{\\colortbl ;\\red255\\green0\\blue0;}{\\stylesheet{\\s1 Head;}}\\pard\\s1\\cf1\\f0 Red\\par}";
+			EkRtfReport.EkRtf r = Rtf.Report("{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fnil\\fcharset0 Calibri;}}\r\n\\pard\\f0 A \\\\RTF(M)\\\\ B\\par\r\n}");
+			r.CreateVar("M", memo);
+			string s = Rtf.Run(r);
+			Assert.StartsWith("{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0\\fnil\\fcharset0 Calibri;}{\\f1\\fnil\\fcharset0 Courier New;}}{\\colortbl;\\red255\\green0\\blue0;}{\\stylesheet{\\s1 Head;}}\r\n", s);
+			Assert.Contains("A {\\pard\\s1\\cf1\\f1 Red} B", s);
+			Rtf.Balanced(s);
+		}
+
+		[Fact]
 		public void KeepsFormattingAndDropsHeaderParts()
 		{
 			string memo = "{\\rtf1\\ansi\\ansicpg1252\\deff0\\deflang1033\\paperw12240\\margl1440{\\fonttbl{\\f0\\froman Times New Roman;}}\r\n"
