@@ -108,7 +108,6 @@ namespace EkRtfStream
 				if (c == '\\')
 				{
 					i++;
-					if (i < Entry.Length && !Char.IsLetter(Entry[i])) continue;
 					while (i < Entry.Length && (Char.IsLetterOrDigit(Entry[i]) || Entry[i] == '-')) i++;
 					if (i < Entry.Length && Entry[i] != ' ') i--;
 					continue;
