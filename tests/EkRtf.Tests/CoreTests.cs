@@ -95,11 +95,13 @@ namespace EkRtf.Tests
 		[Fact]
 		public void UnknownFieldIsWrittenBackOrDroppedWithClearMissedFields()
 		{
-			string body = "a \\\\Nobody\\\\ b \\\\Q.Name\\\\ c\\par";
-			Assert.Contains("a \\\\Nobody\\\\ b \\\\Q.Name\\\\ c\\par", Rtf.Run(body));
+			string body = "a \\\\Nobody\\\\ b \\\\Q.Name\\\\ c {\\b \\\\Nofunc(1)}\\\\ d\\par";
+			Assert.Contains("a \\\\Nobody\\\\ b \\\\Q.Name\\\\ c {\\b \\\\Nofunc(1)}\\\\ d\\par", Rtf.Run(body));
 			var r = Rtf.Report(Rtf.Doc(body));
 			r.eoClearMissedFields = true;
-			Assert.Contains("a  b  c\\par", Rtf.Run(r));
+			string s = Rtf.Run(r);
+			Assert.Contains("a  b  c {\\b } d\\par", s);
+			Rtf.Balanced(s);
 		}
 
 		[Fact]
