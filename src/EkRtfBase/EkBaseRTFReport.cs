@@ -17,6 +17,10 @@ namespace EkRtfBase
 		internal int FLang;
 		internal bool FInTable;
 		internal bool FCmInTable;
+		// Text or a field stands before the current field in its paragraph (FLineText); the last
+		// field read counts once the next is read, unless it was a block command (FFieldPending).
+		internal bool FLineText, FFieldPending;
+		internal int FNoTextEnd;
 		internal int FUnicodeSkipCount;
 		internal Stack<int> FUcStack;
 		internal Encoding FTemplateEncoding;
@@ -229,7 +233,8 @@ namespace EkRtfBase
 			int p = Pnt;
 			string w, prm;
 			int next;
-			if (p <= 1) FCmInTable = false;
+			if (p <= 1) { FCmInTable = false; FFieldPending = false; FLineText = false; FNoTextEnd = 0; }
+			if (FFieldPending) FLineText = true;
 			while (p <= Lent)
 			{
 				byte c = PFile[p - 1];
@@ -243,7 +248,9 @@ namespace EkRtfBase
 						else if (w == "colortbl") kind = -18;
 						else if (w == "stylesheet") kind = -19;
 						else if (w == "info") kind = -20;
+						else if (w == "listtext" || w == "pntext") FNoTextEnd = GroupEnd(p);
 					}
+					else if (p + 1 < Lent && PFile[p] == '\\' && PFile[p + 1] == '*') FNoTextEnd = GroupEnd(p);
 					if (kind != 0)
 					{
 						int end = GroupEnd(p);
@@ -277,6 +284,7 @@ namespace EkRtfBase
 							KwdPnt = p;
 							CmSaveBlocItem();
 							Pnt = q + 2;
+							FFieldPending = true;
 							return Latin1(p + 2, q - p - 2);
 						}
 						p += 2;
@@ -284,6 +292,8 @@ namespace EkRtfBase
 					}
 					if (ReadControlWord(p, out w, out prm, out next))
 					{
+						if (w == "par" || w == "pard" || w == "cell" || w == "row" || w == "sect") FLineText = false;
+						else if (w == "u" && p >= FNoTextEnd) FLineText = true;
 						if (w == "uc" && prm.Length > 0) UnicodeSkipCount = Convert.ToInt32(prm);
 						else if (w == "ansicpg" && prm.Length > 0)
 						{
@@ -307,9 +317,11 @@ namespace EkRtfBase
 						p = next;
 						continue;
 					}
+					if (p >= FNoTextEnd) FLineText = true;
 					p = SkipControl(p);
 					continue;
 				}
+				if (c > ' ' && p >= FNoTextEnd) FLineText = true;
 				p++;
 			}
 			Pnt = Lent + 1;
@@ -470,12 +482,15 @@ namespace EkRtfBase
 		}
 
 		/// <summary>
-		/// Takes the paragraph mark that ends a block command's line, when only RTF codes stand
-		/// between the command and it. Returns the codes passed over and moves Pnt after the mark;
-		/// returns "" and leaves Pnt when text comes first.
+		/// Takes the paragraph mark that ends a block command's line, when only RTF codes and
+		/// other block commands stand in the paragraph besides the command. Returns the codes
+		/// passed over and moves Pnt after the mark; returns "" and leaves Pnt when text or a
+		/// value field stands before the command or comes before the mark.
 		/// </summary>
 		protected internal string KillPar()
 		{
+			FFieldPending = false;
+			if (FLineText) return "";
 			int p = Pnt;
 			string w, prm;
 			int next;

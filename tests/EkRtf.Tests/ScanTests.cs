@@ -85,7 +85,7 @@ namespace EkRtf.Tests
 		{
 			// The inner scans are noeof: each must find its rows on every outer record, also the
 			// second one over a source that the first one has just run through.
-			string inner = @"{\b }-Ann{\b }-Bob{\b }{\b }|Ann{\b }|Bob{\b }";
+			string inner = @"{\b }\par -Ann{\b }\par -Bob{\b }\par {\b }|Ann{\b }|Bob{\b }\par ";
 			Assert.Equal(@"{\b }Ann:" + inner + @"{\b }Bob:" + inner + @"{\b }Cid:" + inner + @"{\b }end",
 				Run(Bold(@"[scan(A)]\\A.Name\\:[scan(B), noeof]-\\B.Name\\[endscan][scan(B), noeof]|\\B.Name\\[endscan][endscan]end"),
 					r => r.ReportData.Add("B", Two())));
@@ -97,7 +97,7 @@ namespace EkRtf.Tests
 			DataTable t = Rtf.People();
 			t.Rows[1]["Name"] = " ";
 			t.Rows[2]["Price"] = 0.0;
-			Assert.Equal(@"T=30.75 U=30.75 C=2 S=2 F=30.75 Q=z\par T=30.75 U=61.5 C=2 S=2 F=30.75 Q=z\par ",
+			Assert.Equal(@"\par T=30.75 U=30.75 C=2 S=2 F=30.75 Q=z\par \par T=30.75 U=61.5 C=2 S=2 F=30.75 Q=z\par ",
 				Run(@"\\scan(B)\\\par \\scan(P), SUM(P.Price, T), SUM(P.Price, U, NORESET), CTN(P.Price, C), CTS(P.Name, S), VAR(Q)\\\par "
 					+ @"\\SUM(P.Price,F)\\\\endscan\\\par "
 					+ @"T=\\T\\ U=\\U\\ C=\\C\\ S=\\S\\ F=\\F\\ \\Q:=""z""\\Q=\\Q\\\par \\endscan\\\par ",
@@ -120,15 +120,15 @@ namespace EkRtf.Tests
 		}
 
 		[Theory]
-		[InlineData(2.0, 2.0, "N2 N2M2")]
-		[InlineData(2.0, 1.0, "N2 N2M1")]
-		[InlineData(2.0, 0.0, "N2 N2M0")]
-		[InlineData(1.0, 2.0, "N1 N1M2")]
-		[InlineData(1.0, 1.0, "N1 N1M1")]
-		[InlineData(1.0, 0.0, "N1 N1M0")]
-		[InlineData(0.0, 2.0, "N0 N0M2")]
-		[InlineData(0.0, 1.0, "N0 N0M1")]
-		[InlineData(0.0, 0.0, "N0")]
+		[InlineData(2.0, 2.0, @"N2 \par N2M2 \par")]
+		[InlineData(2.0, 1.0, @"N2 \par N2M1 \par")]
+		[InlineData(2.0, 0.0, @"N2 \par N2M0 \par")]
+		[InlineData(1.0, 2.0, @"N1 \par N1M2 \par")]
+		[InlineData(1.0, 1.0, @"N1 \par N1M1 \par")]
+		[InlineData(1.0, 0.0, @"N1 \par N1M0 \par")]
+		[InlineData(0.0, 2.0, @"N0 \par N0M2 \par")]
+		[InlineData(0.0, 1.0, @"N0 \par N0M1 \par")]
+		[InlineData(0.0, 0.0, @"N0 \par")]
 		public void IfChainsPickExactlyOneBranchAndKeepBracesBalanced(double n, double m, string expected)
 		{
 			// Run() checks the balance: the skipped branches hold command lines whose groups close
@@ -143,15 +143,15 @@ namespace EkRtf.Tests
 		[Fact]
 		public void IfInsideScanPicksPerRecord()
 		{
-			Assert.Equal("Ann mid Bob dear Cid cheap ",
-				Run(@"\\scan(A)\\\par \\if(A.Price>20)\\\par \\A.Name\\ dear \\elsif(A.Price>10)\\\par \\A.Name\\ mid "
-					+ @"\\else\\\par \\A.Name\\ cheap \\endif\\\par \\endscan\\\par "));
+			Assert.Equal(@"Ann mid\par Bob dear\par Cid cheap\par ",
+				Run(@"\\scan(A)\\\par \\if(A.Price>20)\\\par \\A.Name\\ dear\par \\elsif(A.Price>10)\\\par \\A.Name\\ mid\par "
+					+ @"\\else\\\par \\A.Name\\ cheap\par \\endif\\\par \\endscan\\\par "));
 		}
 
 		[Fact]
 		public void SkippedScanWithNestedScanKeepsBracesBalanced()
 		{
-			Assert.Equal(@"{\b }{}{\b }{}end",
+			Assert.Equal(@"{\b }{}\par {\b }{}end",
 				Run(Bold(@"[scan(E), noeof]x[scan(A)]\\A.Name\\[endscan]after[endscan][if(N>0)]y[scan(A)][endscan][endif]end"),
 					r => r.CreateVar("N", 0.0)));
 		}
