@@ -26,11 +26,6 @@ namespace EkRtfBase
 			get { return FAlias; }
 		}
 
-		public DataTable Table
-		{
-			get { return FTable; }
-		}
-
 		public int ColumnsCount()
 		{
 			return FTable.Columns.Count;
@@ -119,11 +114,6 @@ namespace EkRtfBase
 			if (FindAlias(Alias) > -1)
 				throw new Exception("Data alias " + Alias + " already exists");
 			return FItems.Add(new EkReportDataItem(Alias, Table));
-		}
-
-		public void Clear()
-		{
-			FItems.Clear();
 		}
 
 		/// <summary>

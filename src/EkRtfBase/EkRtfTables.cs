@@ -94,11 +94,6 @@ namespace EkRtfBase
 			get { return FEntries.Count; }
 		}
 
-		public string this[int Index]
-		{
-			get { return (string)FEntries[Index]; }
-		}
-
 		internal static string Normalize(string Entry)
 		{
 			return Entry.Replace(" ", "").Replace("\r", "").Replace("\n", "").TrimEnd(';');

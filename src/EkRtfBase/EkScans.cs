@@ -19,8 +19,8 @@ namespace EkRtfBase
 		internal bool FFirstPass, FIsCompleted, FBalance, FScanManageResult;
 		internal int FFullBalance;
 		internal string FEmptyBalance = "";
-		internal int FCmPosition, FEntryCmPosition, FFooterCmPosition;
-		internal int FPnt, FEntryPnt, FFooterPnt;
+		internal int FCmPosition, FEntryCmPosition;
+		internal int FPnt, FEntryPnt;
 		internal bool FFromElsIf;
 
 		public int Number { get { return FNumber; } }
@@ -156,8 +156,6 @@ namespace EkRtfBase
 			EkScanInfo si = CurrentTopScanInfo;
 			si.FIsFooter = true;
 			si.FEkLngId = 2;
-			si.FFooterCmPosition = CmPos;
-			si.FFooterPnt = Pnt;
 		}
 
 		/// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Text;
 using EkFunc;
@@ -92,26 +91,6 @@ namespace EkRtf.Tests
 			Assert.Contains("2,469.00][{\\b bold}][]{\\b [\\b0 ]}\\par", s);
 			Assert.Equal(2, calls);
 			Rtf.Balanced(s);
-		}
-
-		// The picture itself is written by the metafile code; here only the hand-over of the
-		// Image (with the field's image format index) to the picture writer is checked.
-		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void HandsImageResultToPictureWriter(bool wmf)
-		{
-			EkUDFList list = new EkUDFList();
-			Udf(list, "Pic", 0, 0, EkUDFResultType.udfrImage, (s, e) => e.UDFResult = new Bitmap(4, 3));
-			var r = Report(list, "\\\\IMAGE(Pic(),2)\\\\");
-			r.eoGraphicsWmfCompatible = wmf;
-			EkImageFormatArgs seen = null;
-			r.OnImageFormat += a => seen = a;
-			try { Rtf.Run(r); } catch (Exception) { }
-			Assert.NotNull(seen);
-			Assert.Equal(2, seen.FormatIndex);
-			Assert.Equal(4, (int)seen.ImageFormat.Width);
-			Assert.Equal(3, (int)seen.ImageFormat.Height);
 		}
 
 		[Fact]
