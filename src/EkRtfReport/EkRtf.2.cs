@@ -778,7 +778,9 @@ namespace EkRtfReport
 				}
 				try
 				{
-					num1= Convert.ToDouble(s);
+					System.Globalization.NumberFormatInfo nf= System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.Clone() as System.Globalization.NumberFormatInfo;
+					AdjustFormatProvider(nf, false);
+					num1= Convert.ToDouble(s, nf);
 				}
 				catch
 				{

@@ -711,7 +711,9 @@ namespace EkRtfReport
                 isDbl = false;
 
                 try{
-                    d = Convert.ToDouble(s);
+                    System.Globalization.NumberFormatInfo nf = System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.Clone() as System.Globalization.NumberFormatInfo;
+                    AdjustFormatProvider(nf, false);
+                    d = Convert.ToDouble(s, nf);
                     isDbl = true;
                 }catch{
                     isDbl = false;

@@ -112,6 +112,13 @@ namespace EkRtf.Tests
 				ExpressionTests.Body("\\\\scan(F)\\\\\\\\LINK(F.Site)\\\\ \\\\NUMBER(F.Price,8:2)\\\\|\\\\endscan\\\\", Setup("")));
 		}
 
+		[Fact]
+		public void ReadsNumbersWithTheReportsSeparators()
+		{
+			Assert.Equal("1.234,50 1.234,50 1234-50 6.5", ExpressionTests.Body("\\\\NUMBER(V,2)\\\\ \\\\NUMBER(F.Price,2)\\\\ \\\\RFIXED(V,2)\\\\ \\\\VAL(\"3,25\")*2\\\\",
+				r => { Setup("")(r); r.DecimalSeparator = ","; r.ThousandSeparator = "."; r.CreateVar("V", 1234.5); }));
+		}
+
 		[Theory]
 		[InlineData("NUMBER(SET(N,1))", "Format function NUMBER doesn't conform to it's expression: SET(N,1)")]
 		[InlineData("BOOLEAN(NEXT(A))", "Format function BOOLEAN doesn't conform to it's expression: NEXT(A)")]
