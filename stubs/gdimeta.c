@@ -2,22 +2,22 @@
  * gdimeta: a stand-in for Windows GDI's metafile calls, for running the report engine under
  * Mono, where Gdi32.DLL does not exist and libgdiplus has no metafile export.
  *
- * It holds the four calls EkRtf.cs imports: CreateEnhMetaFile, CloseEnhMetaFile and
- * GetEnhMetaFileBits (Gdi32.DLL) and GdipEmfToWmfBits (GdiPlus.DLL); the assembly's dllmap
- * (src/EkRtf_ClassLibrary.dll.config) sends both DLL names here.
+ * It holds the five calls EkRtf.cs imports: CreateEnhMetaFile, CloseEnhMetaFile,
+ * GetEnhMetaFileBits and DeleteEnhMetaFile (Gdi32.DLL) and GdipEmfToWmfBits (GdiPlus.DLL); the
+ * assembly's dllmap (src/EkRtf_ClassLibrary.dll.config) sends both DLL names here.
  *
  * Under Mono a device context handle is a libgdiplus Graphics: Graphics.GetHdc hands out the
  * Graphics itself and Graphics.FromHdc draws on the bitmap behind it. So CreateEnhMetaFile
  * returns the Graphics of a bitmap as large as the reference DC's visible area, at its
  * resolution, cleared to white; CloseEnhMetaFile records the bitmap's pixels as an enhanced
  * metafile (EMR_HEADER, one EMR_STRETCHDIBITS with a 24-bit DIB, EMR_EOF) and returns it as the
- * metafile handle. GetEnhMetaFileBits copies those bytes out; GdipEmfToWmfBits turns them into
- * a Windows metafile (META_SETMAPMODE, META_SETWINDOWORG, META_SETWINDOWEXT, one
- * META_STRETCHDIB per EMR_STRETCHDIBITS, META_EOF), without a placeable header.
+ * metafile handle, which DeleteEnhMetaFile frees. GetEnhMetaFileBits copies those bytes out;
+ * GdipEmfToWmfBits turns them into a Windows metafile (META_SETMAPMODE, META_SETWINDOWORG,
+ * META_SETWINDOWEXT, one META_STRETCHDIB per EMR_STRETCHDIBITS, META_EOF), without a placeable
+ * header.
  *
- * Not covered: metafile files (lpFileName), a frame rectangle (lpRect), a null reference DC,
- * DeleteEnhMetaFile (the project never frees a metafile handle, so neither does this) and the
- * GdipEmfToWmfBits flags. Drawing on the metafile DC after CloseEnhMetaFile is not recorded.
+ * Not covered: metafile files (lpFileName), a frame rectangle (lpRect), a null reference DC and
+ * the GdipEmfToWmfBits flags. Drawing on the metafile DC after CloseEnhMetaFile is not recorded.
  */
 #include <math.h>
 #include <pthread.h>
@@ -289,6 +289,12 @@ unsigned int GetEnhMetaFileBits(void *hemf, unsigned int nSize, unsigned char *l
 		nSize = emf->size;
 	memcpy(lpData, emf->bytes, nSize);
 	return nSize;
+}
+
+int DeleteEnhMetaFile(void *hemf)
+{
+	free(hemf);
+	return hemf != NULL;
 }
 
 /* Appends one WMF record of `words` 16-bit words when out has room; returns the words. */

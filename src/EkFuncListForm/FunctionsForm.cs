@@ -202,7 +202,7 @@ namespace EkFuncListForm
 
         private void FunctionsForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            EkRtf_ClassLibrary.Properties.Settings.Default.WindowLocation = this.Location;
+            EkRtf_ClassLibrary.Properties.Settings.Default.WindowLocation = (this.WindowState == FormWindowState.Normal) ? this.Location : this.RestoreBounds.Location;
             // When maximized or minimized, Size is not the normal window size. RestoreBounds
             // supplies it so the next opening uses the normal size.
             if (this.WindowState == FormWindowState.Normal)

@@ -331,8 +331,8 @@ namespace EkRtfBase
 				case 10: result = Format("%s %s-", Value, CurrSymbol); break;
 				case 11: result = Format("%s %s-", CurrSymbol, Value); break;
 				case 12: result = Format("%s -%s", CurrSymbol, Value); break;
-				case 13: result = Format("%s -%s", Value, CurrSymbol); break;
-				case 14: result = Format("(%s- %s)", CurrSymbol, Value); break;
+				case 13: result = Format("%s- %s", Value, CurrSymbol); break;
+				case 14: result = Format("(%s %s)", CurrSymbol, Value); break;
 				case 15: result = Format("(%s %s)", Value, CurrSymbol); break;
         	}
         	return result;
@@ -383,8 +383,8 @@ namespace EkRtfBase
                             break;
                         }
                     case '%':
-                        // string.Insert and string.Remove return new strings and the results here
-                        // are discarded, so result keeps the original text at this point.
+                        // string.Insert returns a new string and the result here is discarded, so
+                        // result keeps the '%' unescaped at this point.
                         result.Insert(PFmt - 1, "\\");
                         PFmt++;
                         break;
@@ -398,7 +398,7 @@ namespace EkRtfBase
                             flgSetCheck = false;
                         if (!flgSetCheck)
                         {
-                            result.Remove(PFmt - k - 1, 1);
+                            result = result.Remove(PFmt - k - 1, 1);
                             k++;
                         }
                         else
@@ -423,7 +423,7 @@ namespace EkRtfBase
             if (ThousandSep && !CheckThousand && !ValueExp)
             {
                 if (result[0] == '0' || result[0] == '#') result = "#," + result;
-                else result.Insert(LastThousandPnt - 1, "#,#");
+                else result = result.Insert(LastThousandPnt - k, "#,#");
             }
             
             return result;
@@ -1240,7 +1240,7 @@ namespace EkRtfBase
 		}
 
 		/// <summary>
-		/// With UseStream the temp file is not deleted. The path is empty in the MemoryStream case.
+		/// The MemoryStream case has no temp file to delete; its path is empty.
 		/// </summary>
 		protected internal void FreeTmpStream()
 		{
@@ -1249,7 +1249,7 @@ namespace EkRtfBase
 					FTmpStream.Dispose();
 					FTmpStream = null;
 			}
-			if (FUseStream) return;
+			if (FUseStream && FOutStream is MemoryStream) return;
 				DeleteFile(FTmpFileName);
 		}
 
@@ -1276,7 +1276,7 @@ namespace EkRtfBase
             int FindResult = ReportData.FindAlias(c);
             if (FindResult > -1) return FindResult;
             
-            if (d == 1 && String.Compare(c, "A") >= 0 && String.Compare(c, "Z") <= 0)
+            if (d == 1 && String.CompareOrdinal(c, "A") >= 0 && String.CompareOrdinal(c, "Z") <= 0)
                 return c[0] - 'A';
             
             return -1;

@@ -21,8 +21,8 @@ namespace EkRtfBase
 		}	
 
 		/// <summary>
-		/// Opens the file with its associated program. Returns the process id on success, or the
-		/// Win32 error code when the start fails.
+		/// Opens the file with its associated program. Returns the process id on success, 0 when a
+		/// program already running opens it, or the Win32 error code when the start fails.
 		/// </summary>
 		public virtual int ShellOpenFile(string FileName, 
                                   ProcessWindowStyle ShowCmd)
@@ -38,8 +38,7 @@ namespace EkRtfBase
             
             try
             {
-                myProcess.Start();
-                ShellResult = myProcess.Id;
+                ShellResult = myProcess.Start() ? myProcess.Id : 0;
             }
             catch (System.ComponentModel.Win32Exception ex)
             {

@@ -535,7 +535,7 @@ namespace EkRtfBase
         #region BasicImplementation
             /// <summary>
             /// The template bytes, command strings and variables are released on both dispose
-            /// paths. VarList is dereferenced, so it must not be null at this point.
+            /// paths. A second call finds VarList already null.
             /// </summary>
             protected override void Dispose(bool Disposing)
             {
@@ -547,7 +547,7 @@ namespace EkRtfBase
 
                 FreeTemplate();
 
-                VarList.Clear();
+                if (VarList != null) VarList.Clear();
                 FVarList = null;
 
                 FReportData = null;

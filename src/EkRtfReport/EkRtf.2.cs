@@ -788,8 +788,7 @@ namespace EkRtfReport
 				}
 				(UDFResult as EkReportVariable).AsFloat= num1;
 				break;
-			// INT truncates toward zero, so -2.7 gives -2. The result passes through int, so the
-			// magnitude has to fit in Int32.
+			// INT truncates toward zero, so -2.7 gives -2.
 			case -39:
 				if (!(Args[0] is EkDataField || Args[0] is EkReportVariable))
 					throw new Exception("Operand type unknown. Function \"INT\", expression "+ishexpr);
@@ -802,7 +801,7 @@ namespace EkRtfReport
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
 				num1= x.AsFloat;
-				(UDFResult as EkReportVariable).AsFloat= (int)Math.Truncate(num1);
+				(UDFResult as EkReportVariable).AsFloat= Math.Truncate(num1);
 				break;
 			// FRAC keeps the sign of the input: 2.75 gives 0.75 and -2.75 gives -0.75.
 			case -40:
@@ -817,7 +816,7 @@ namespace EkRtfReport
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
 				num1= x.AsFloat;
-				(UDFResult as EkReportVariable).AsFloat= num1-(int)Math.Truncate(num1);
+				(UDFResult as EkReportVariable).AsFloat= num1-Math.Truncate(num1);
 				break;
 			// ROUND rounds halves away from zero. It works on the absolute value and reapplies the
 			// sign afterwards.
@@ -852,22 +851,22 @@ namespace EkRtfReport
 				}
 				if (i==0)
 				{
-					cnt= (int)Math.Truncate(num1);
-					frac= num1-cnt;
+					num2= Math.Truncate(num1);
+					frac= num1-num2;
 					if (frac>=0.5)
-						(UDFResult as EkReportVariable).AsFloat= sign*(cnt+1);
+						(UDFResult as EkReportVariable).AsFloat= sign*(num2+1);
 					else
-						(UDFResult as EkReportVariable).AsFloat= sign*cnt;
+						(UDFResult as EkReportVariable).AsFloat= sign*num2;
 				}
 				else
 				{
 					factor= EkRtfBase.EkRtfBase.ipwr(10d,i);
-					cnt= (int)Math.Truncate(num1*factor);
-					frac= num1*factor-cnt;
+					num2= Math.Truncate(num1*factor);
+					frac= num1*factor-num2;
 					if (frac>=0.5)
-						(UDFResult as EkReportVariable).AsFloat= sign*EkRtfBase.EkRtfBase.ipwr(10d,-i)*(cnt+1);
+						(UDFResult as EkReportVariable).AsFloat= sign*EkRtfBase.EkRtfBase.ipwr(10d,-i)*(num2+1);
 					else
-						(UDFResult as EkReportVariable).AsFloat= sign*EkRtfBase.EkRtfBase.ipwr(10d,-i)*cnt;
+						(UDFResult as EkReportVariable).AsFloat= sign*EkRtfBase.EkRtfBase.ipwr(10d,-i)*num2;
 				}
 				break;
 			// NOW returns the current date and time. TODAY, in the next case, stores the current

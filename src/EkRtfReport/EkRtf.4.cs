@@ -40,13 +40,14 @@ namespace EkRtfReport
             string sout = "";
 
             Graphics _graphics;
+            Bitmap bm = null;
             // Graphics.FromImage throws for indexed-pixel images, so a 32bpp bitmap with the same
             // size and resolution is used only to read the DPI.
             try {
                 _graphics = Graphics.FromImage(_image);
             }
             catch {
-                Bitmap bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb);
+                bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb);
                 bm.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
                 _graphics = Graphics.FromImage(bm);
@@ -55,6 +56,8 @@ namespace EkRtfReport
 
             HorzRes = _graphics.DpiX;
             VertRes = _graphics.DpiY;
+            _graphics.Dispose();
+            if (bm != null) bm.Dispose();
 
             // The \picw and \pich values are in hundredths of a millimetre (2540 per inch). For
             // example, 300 px at 96 dpi gives 300*2540/96 = 7937.5, rounded to 7938.
@@ -210,6 +213,7 @@ namespace EkRtfReport
 		/// </summary>
 		protected internal unsafe byte[] CreateRtfImageWMF(Image _image) {
 			Graphics gr=null;
+			Bitmap bm=null;
 			IntPtr d,md;
 			IntPtr f;
 
@@ -218,7 +222,7 @@ namespace EkRtfReport
 					gr = Graphics.FromImage(_image);
 				}
 				catch {
-					Bitmap bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb);
+					bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb);
 					bm.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
 					gr = Graphics.FromImage(bm);
@@ -252,6 +256,7 @@ namespace EkRtfReport
 				Array.Resize(ref dest, (int)num);
 
 				num = GdipEmfToWmfBits(f, num, dest, 8, EkRtf.EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+				DeleteEnhMetaFile(f);
 
 				return ByteArr2HexArr(dest);
 			
@@ -260,6 +265,7 @@ namespace EkRtfReport
 				if (gr!=null) {
 					gr.Dispose();
 				}
+				if (bm!=null) bm.Dispose();
 			}
 
 		
@@ -271,6 +277,7 @@ namespace EkRtfReport
         protected internal unsafe byte[] CreateRtfImageEMF(Image _image)
         {
             Graphics gr = null;
+            Bitmap bm = null;
 
             IntPtr d, md;
             IntPtr f;
@@ -283,7 +290,7 @@ namespace EkRtfReport
                 }
                 catch
                 {
-                    Bitmap bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb );
+                    bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb );
                     bm.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
                     gr = Graphics.FromImage(bm);
@@ -310,6 +317,7 @@ namespace EkRtfReport
 				Array.Resize(ref dest, (int)num);
 
                 GetEnhMetaFileBits(f, num, dest);
+                DeleteEnhMetaFile(f);
 
                 return ByteArr2HexArr(dest);
 
@@ -320,6 +328,7 @@ namespace EkRtfReport
                 {
                     gr.Dispose();
                 }
+                if (bm != null) bm.Dispose();
             }
         }
 

@@ -31,6 +31,9 @@ namespace EkRtfReport
 		[DllImport("Gdi32.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
 		internal static extern IntPtr CloseEnhMetaFile(IntPtr hdc);
 
+		[DllImport("Gdi32.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
+		internal static extern bool DeleteEnhMetaFile(IntPtr hemf);
+
 		[ DllImport("Gdi32.DLL")] unsafe  internal static extern IntPtr CreateEnhMetaFile([In] IntPtr hdcRef, [In] String lpFileName, [In] void* p, [In] String lpDescription);
 		[DllImport("GdiPlus.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
 		internal static extern uint GdipEmfToWmfBits(IntPtr _hEmf, UInt32 _bufferSize, Byte[] _buffer, uint _mappingMode, EmfToWmfBitsFlags _flags);
@@ -228,7 +231,7 @@ namespace EkRtfReport
 						// Each argument is replaced in place by its entry in VarList, so later
 						// evaluation sees variables instead of names; a missing name is first
 						// created with an empty string value.
-						varname = Args[i] as string;
+						varname = (Args[i] is string) ? Args[i] as string : (Args[i] as EkRtfBase.EkReportVariable).Name;
 						if (!VarList.ContainsKey(varname))
 							CreateVar(varname, "");
 						Args[i] = VarList[varname];
@@ -239,14 +242,13 @@ namespace EkRtfReport
 				case -3: 
 				case -2: 
 				case -1: 
-					// SUM, CTN and CTS need a non-blank second argument; it names the accumulator,
+					// SUM, CTN and CTS need a non-blank name as second argument; it names the accumulator,
 					// which is created as 0.0 if it does not exist yet.
-					if (Args[1] is string)
-						if ((varname = (Args[1] as string).Trim()).Length == 0)
-							throw( new System.Exception("Illegal function use: " + ishexpr + 
-								" - SUM CTN CTS functions may be used only with second argument as a variable"));
+					if (!(Args[1] is string) || (varname = (Args[1] as string).Trim()).Length == 0)
+						throw( new System.Exception("Illegal function use: " + ishexpr + 
+							" - SUM CTN CTS functions may be used only with second argument as a variable"));
 					// constructed variable
-					varname = Args[1] as string;
+					varname = (Args[1] as string).Trim();
 					if (!VarList.ContainsKey(varname))
 						CreateVar(varname, 0.0);
 					Args[1] = VarList[varname];

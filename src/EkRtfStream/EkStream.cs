@@ -217,7 +217,7 @@ namespace EkRtfStream
 											FLastRead = "\\*";
 											break;
 										default:    
-											result = EKkwType.kwNone;
+											result = EKkwType.kwKeyChar;
 											FLastRead = "" + FChar + FTempChar;
 											break;
 									}
@@ -302,10 +302,9 @@ namespace EkRtfStream
 				FBuffer.Dispose();
 				if (FFound)
 				{
-					// The match offset is computed from 0 in whole blocks, so the result is
-					// correct only when the search starts at position 0 and the per-block overlap
-					// is taken into account.
-					FStream.Position = FBlockNum * FBlockSize + FIndex ;
+					// Each block starts FBlockSize bytes after the one before, counted from where
+					// the search started.
+					FStream.Position = FStreamPos + FBlockNum * FBlockSize + FIndex ;
 				}
 				else
 				{

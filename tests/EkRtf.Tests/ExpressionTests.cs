@@ -143,8 +143,10 @@ namespace EkRtf.Tests
 		[InlineData("FRAC(2.75)", "0.75")]
 		[InlineData("ROUND(2.5)", "3")]
 		[InlineData("ROUND(-2.345,2)", "-2.35")]
+		[InlineData("ROUND(21500000.126,2)", "21500000.13")]
 		[InlineData("POWER(4,0.5)+INTPOWER(2,10)", "1026")]
 		[InlineData("FLOATFORMAT(\"0.00\",N)", "7.00")]
+		[InlineData("FLOATFORMAT(\"0,.00\",1234.5)", "1,234.50")]
 		[InlineData("YEAR(D)+MONTH(D)+DAY(D)", "2036")]
 		[InlineData("SYEAR(D)+SMONTH(D)+SDAY(D)", "20260307")]
 		[InlineData("DTOS(D)", "20260307")]
@@ -198,6 +200,7 @@ namespace EkRtf.Tests
 		[InlineData("Q+1", "Illegal function use: Q+1 - report variable Q not found")]
 		[InlineData("1:=N", "Illegal expression: 1:=N - variable identifier expected as a left argument of operation \":=\"")]
 		[InlineData("EOF(Q)", "Illegal function use: EOF(Q) - dataset alias not found: Q")]
+		[InlineData("SUM(N,5)", "Illegal function use: SUM(N,5) - SUM CTN CTS functions may be used only with second argument as a variable")]
 		public void ExpressionErrorsEndExecute(string field, string message)
 		{
 			Assert.Equal(message, Body("\\\\" + field + "\\\\", null, true));
