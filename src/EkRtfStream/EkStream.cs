@@ -349,11 +349,11 @@ namespace EkRtfStream
 						{
 							char FChar = (char)FBufArray[FBlockNum][FIndex];
 							// A brace preceded by a backslash is an escaped literal and does not
-							// change the nesting level.
+							// change the nesting level; an escaped backslash escapes nothing after it.
 							if (FChar == '{' && FPreChar != '\\') FLevel ++;
 							if (FChar == '}' && FPreChar != '\\') FLevel --;
 							FIndex ++;
-							FPreChar = FChar;
+							FPreChar = (FPreChar == '\\' && FChar == '\\') ? (char)32 : FChar;
 						}
 						while( (FLevel > 0) && (FIndex != FBlockSize) && (FIndex != FBytesReadByGroup) );
 						if ( !(FLevel > 0) )
@@ -423,7 +423,7 @@ namespace EkRtfStream
 							if (FChar == '{' && FPreChar != '\\') FLevel ++;
 							if (FChar == '}' && FPreChar != '\\') FLevel --;
 							FIndex ++;
-							FPreChar = FChar;
+							FPreChar = (FPreChar == '\\' && FChar == '\\') ? (char)32 : FChar;
 						}
 						while( (FLevel > 0) && (FIndex != FBlockSize) && (FIndex != FBytesReadByGroup) );
 						if ( !(FLevel > 0) ) 
@@ -479,7 +479,7 @@ namespace EkRtfStream
 							if (FChar == '{' && FPreChar != '\\') FLevel ++;
 							if (FChar == '}' && FPreChar != '\\') FLevel --;
 							FBytesReadByBlock ++;
-							FPreChar = FChar;
+							FPreChar = (FPreChar == '\\' && FChar == '\\') ? (char)32 : FChar;
 						} 
 						while( (FLevel > 0) && (FBytesReadByBlock != FBlockSize) && (FBytesReadByBlock != FBytesReadByGroup) );
 						if ( !(FLevel > 0) ) 

@@ -110,7 +110,7 @@ namespace EkRtf.Tests
 		{
 			string memo = "{\\rtf1\\ansi\\ansicpg1252\\deff0\\deflang1033\\paperw12240\\margl1440{\\fonttbl{\\f0\\froman Times New Roman;}}\r\n"
 				+ "{\\*\\listtable{\\list\\listtemplateid1{\\listlevel{\\leveltext\\'01\\'b7;}}\\listid7}}\r\n"
-				+ "{\\info{\\title Memo title}{\\author Someone}}{\\*\\rsidtbl \\rsid123}{\\header \\pard Page header\\par}\r\n"
+				+ "{\\info{\\title Memo title}{\\author Someone}}{\\*\\rsidtbl \\rsid123}{\\header \\pard Page header C:\\\\}\r\n"
 				+ "\\sectd\\linex0\\pgwsxn11906 \\viewkind4\\\r\n"
 				+ "\\pard\\ls1\\ilvl0\\qc\\li720\\b\\i\\ul Bold\\b0\\i0\\ulnone\\af0  plain{\\*\\bkmkstart bm}{\\*\\bkmkend bm}\\par\r\n"
 				+ "\\trowd\\trgaph108\\cellx3000\\cellx6000\\pard\\intbl A1\\cell A2\\cell\\row\r\n"
