@@ -1022,6 +1022,7 @@ namespace EkRtfBase
                     f.Write(FieldContent.fmt.NDtStr);
                     f.Write(i);
                     break;
+                case 6:
                 case 10:
                 case 11:
                     f.Write(i);
@@ -1079,6 +1080,7 @@ namespace EkRtfBase
                     fc.fmt.NDtStr = (int)f.Read();
                     f.Read();
                     break;
+                case 6:
                 case 10:
                 case 11:
                     f.Read();
@@ -2706,11 +2708,11 @@ namespace EkRtfBase
 			else
 			{
 				if (Value == 0.0) d = 0; else
-				d = Math.Abs(Math.Log10(Math.Abs(Value)));
+				d = Math.Log10(Math.Abs(Value));
 
                 // Values whose magnitude needs Precision or more digits (|log10| ≥ Precision)
                 // switch to scientific notation.
-                if (d >= (double)Precision)
+                if (Math.Abs(d) >= (double)Precision)
 				{
 					s = "0." + EkRtfBase.StringOfChar('#', Precision - 1) + "E-0";
 				}
@@ -2719,7 +2721,9 @@ namespace EkRtfBase
 					FmtFlag = false; 
 					// The digits left for the fraction come from Precision minus the integer
 					// digits. For example, Precision 5 with value 123.4 gives 5-2-1 = 2 decimals.
-					DigNum = (int)((double)Precision - System.Math.Truncate(d) - 1);
+					// Below 1 the zeros after the point are added: 0.0125 at Precision 4 gives
+					// 4+2-1 = 5.
+					DigNum = (int)((double)Precision - System.Math.Floor(d) - 1);
 
 					if ((Format == EkFloatFormat.ffGeneral))
 					{

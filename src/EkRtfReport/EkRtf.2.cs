@@ -864,9 +864,9 @@ namespace EkRtfReport
 					num2= Math.Truncate(num1*factor);
 					frac= num1*factor-num2;
 					if (frac>=0.5)
-						(UDFResult as EkReportVariable).AsFloat= sign*EkRtfBase.EkRtfBase.ipwr(10d,-i)*(num2+1);
+						(UDFResult as EkReportVariable).AsFloat= sign*(num2+1)/factor;
 					else
-						(UDFResult as EkReportVariable).AsFloat= sign*EkRtfBase.EkRtfBase.ipwr(10d,-i)*num2;
+						(UDFResult as EkReportVariable).AsFloat= sign*num2/factor;
 				}
 				break;
 			// NOW returns the current date and time. TODAY, in the next case, stores the current

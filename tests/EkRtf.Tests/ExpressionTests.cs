@@ -144,6 +144,7 @@ namespace EkRtf.Tests
 		[InlineData("ROUND(2.5)", "3")]
 		[InlineData("ROUND(-2.345,2)", "-2.35")]
 		[InlineData("ROUND(21500000.126,2)", "21500000.13")]
+		[InlineData("ROUND(0.26,1)", "0.3")]
 		[InlineData("POWER(4,0.5)+INTPOWER(2,10)", "1026")]
 		[InlineData("FLOATFORMAT(\"0.00\",N)", "7.00")]
 		[InlineData("FLOATFORMAT(\"0,.00\",1234.5)", "1,234.50")]

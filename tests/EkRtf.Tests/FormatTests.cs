@@ -66,6 +66,7 @@ namespace EkRtf.Tests
 
 		[Theory]
 		[InlineData("GENERAL(N/3,6:2)", "", "2.33333")]
+		[InlineData("GENERAL(0.0125,4:0)", "", "0.0125")]
 		[InlineData("EXPONENT(N*1000,5:2)", "", "7.0000E+03")]
 		[InlineData("NUMBER(1234567.891,12:1)", "", "1,234,567.9")]
 		[InlineData("NUMBER(F.Price,8:3)", "", "1,234.500")]
@@ -110,6 +111,7 @@ namespace EkRtf.Tests
 			Assert.Equal("{\\field{\\*\\fldinst {HYPERLINK \"http://a.org\" }}{\\fldrslt A}} 1,234.50|" +
 				"{\\field{\\*\\fldinst {HYPERLINK \"http://b.org\" }}{\\fldrslt http://b.org}} 0.00|",
 				ExpressionTests.Body("\\\\scan(F)\\\\\\\\LINK(F.Site)\\\\ \\\\NUMBER(F.Price,8:2)\\\\|\\\\endscan\\\\", Setup("")));
+			Assert.Equal("| after", ExpressionTests.Body("\\\\if(N<M)\\\\[\\\\LINK(L+\"\")\\\\]\\\\endif\\\\| after", Setup("")));
 		}
 
 		[Fact]
