@@ -47,13 +47,13 @@ namespace EkRtfReport
 
 		protected internal EkScans Scs
 		{
-			get {return (EkScans)FScs;}
+			get {return FScs;}
 			set {FScs = value;}
 		}
 
 		protected internal bool ManageResult
 		{
-			get {return (bool)FManageResult;}
+			get {return FManageResult;}
 			set {FManageResult = value;}
 		}
 
