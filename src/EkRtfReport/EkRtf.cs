@@ -23,10 +23,10 @@ namespace EkRtfReport
 		internal bool FExecuteSuccessful;
 		internal string FLastErrMsg;
 		[DllImport("Gdi32.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
-		internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, [Out] params byte [] p3);
+		internal static extern uint GetEnhMetaFileBits(IntPtr Handle, uint Size, [Out] params byte [] lpData);
 
 		[DllImport("Gdi32.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
-		internal static extern uint GetEnhMetaFileBits(System.IntPtr Handle, uint Size, IntPtr p3);
+		internal static extern uint GetEnhMetaFileBits(System.IntPtr Handle, uint Size, IntPtr lpData);
 
 		[DllImport("Gdi32.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
 		internal static extern IntPtr CloseEnhMetaFile(IntPtr hdc);
@@ -34,7 +34,7 @@ namespace EkRtfReport
 		[DllImport("Gdi32.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
 		internal static extern bool DeleteEnhMetaFile(IntPtr hemf);
 
-		[ DllImport("Gdi32.DLL")] unsafe  internal static extern IntPtr CreateEnhMetaFile([In] IntPtr hdcRef, [In] String lpFileName, [In] void* p, [In] String lpDescription);
+		[ DllImport("Gdi32.DLL")] unsafe  internal static extern IntPtr CreateEnhMetaFile([In] IntPtr hdcRef, [In] String lpFileName, [In] void* lprc, [In] String lpDescription);
 		[DllImport("GdiPlus.DLL", SetLastError=true, CharSet=System.Runtime.InteropServices.CharSet.Ansi)]
 		internal static extern uint GdipEmfToWmfBits(IntPtr _hEmf, UInt32 _bufferSize, Byte[] _buffer, uint _mappingMode, EmfToWmfBitsFlags _flags);
 
