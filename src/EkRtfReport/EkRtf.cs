@@ -176,16 +176,16 @@ namespace EkRtfReport
 				if (strsize > 2 && R.Field[0] == '(' && R.Field[strsize - 1] == ')')
 				{
 					// is a field in parentheses, i.e. (2) <=> field # 2, numerical constant in ()
-					string temp = EkRtfBase.EkRtfBase.Copy(R.Field, 2, strsize - 2);
+					string numtext = EkRtfBase.EkRtfBase.Copy(R.Field, 2, strsize - 2);
 					bool isnumber = true;
-					foreach (char c in temp)
+					foreach (char c in numtext)
 						if (!EkRtfBase.EkRtfBase.Digit(c))
 							isnumber = false;
 					// The number must be all digits and no greater than the last column index;
 					// "(9)" against five columns leaves the field at -1 and rcsimple.
-					if (isnumber && System.Convert.ToInt32(temp) <= lastcol)
+					if (isnumber && System.Convert.ToInt32(numtext) <= lastcol)
 					{
-						R.NField = System.Convert.ToInt32(temp);
+						R.NField = System.Convert.ToInt32(numtext);
 						R.DefinedType = EkRcTypes.rcdata;
 					}
 					// else - expression is invalid
@@ -293,21 +293,21 @@ namespace EkRtfReport
 			else
 				if (Args[0] is EkRtfBase.EkReportVariable)
 			{
-				string tmpstr = (Args[0] as EkRtfBase.EkReportVariable).Name.Trim();
-				if ((Args[0] as EkRtfBase.EkReportVariable).Local || tmpstr == null || tmpstr.Length == 0)
+				string name = (Args[0] as EkRtfBase.EkReportVariable).Name.Trim();
+				if ((Args[0] as EkRtfBase.EkReportVariable).Local || name == null || name.Length == 0)
 				{
 					throw (new System.Exception(ErrMsg));
 				}
-				retval = tmpstr;
+				retval = name;
 			}
 			else
 			{
-				string tmpstr = (Args[0] as string).Trim();
-				if (tmpstr == null || tmpstr.Length == 0)
+				string name = (Args[0] as string).Trim();
+				if (name == null || name.Length == 0)
 				{
 					throw (new System.Exception(ErrMsg));
 				}
-				retval = tmpstr;
+				retval = name;
 			}
 			return retval;
 		}
