@@ -226,11 +226,11 @@ namespace EkRtfReport
 							CmReadFontTable();
 							SaveToOutTable(-17);
 							break;
-						case -16:
+						case ItemRaw:
 							PrintRTI("[-16]");
 							OutRaw();
 							break;
-						case -13:
+						case ItemExpression:
 							PrintRTI("[-13 UDF]");
 							OutUDF();
 							break;
@@ -252,12 +252,12 @@ namespace EkRtfReport
 							CmReadTableBegin();
 							InTable = true;
 							break;
-						case -5:
+						case ItemBlockStart:
 							PrintRTI("[-5]");
 							CmReadBlocItem();
 							wrBlock(PFile, CmLastPnt - 1, Pnt - CmLastPnt);
 							break;
-						case -11:
+						case ItemScanEntry:
 							PrintRTI("-11 ScanEntry\r\n");
 							CmReadScanEntryItem(ref fldnameformat, ref fldname, ref ScId);
 							wr(fldnameformat);
@@ -282,7 +282,7 @@ namespace EkRtfReport
 								ManageResult = false;
 							}
 							break;
-						case -24:
+						case ItemEndIf:
 
 							PrintRTI("-24 ENDIF\r\n");
 							ScId = 0;
@@ -298,12 +298,12 @@ namespace EkRtfReport
 							// matching if was entered, so nesting restores the outer state.
 							ManageResult = Scs.CurrentScanInfo.ScanManageResult;
 							break;
-						case -12:
-						case -4:
+						case ItemScanFooter:
+						case ItemEndScan:
 							PrintRTI("-12 -4 ScanFooter or EndScan\r\n");
 							id = CmLastId;
 							ScId = 0;
-							if (id == -4)
+							if (id == ItemEndScan)
 							{
 								CmReadEndScanItem(ref fldnameformat, ref fldname, ref ScId);
 							}
@@ -355,13 +355,13 @@ namespace EkRtfReport
 								CmReadItemInfo();
 								switch (CmLastId)
 								{
-									case -21:
+									case ItemScanWhile:
 										CmReadScanWhileItem(ref fldnameformat, ref fldname, ref ScId);
 										break;
-									case -11:
+									case ItemScanEntry:
 										CmReadScanEntryItem(ref fldnameformat, ref fldname, ref ScId);
 										break;
-									case -3:
+									case ItemScan:
 										CmReadScanItem(ref fldnameformat, ref fldname, ref ScId);
 										break;
 								}
@@ -393,7 +393,7 @@ namespace EkRtfReport
 								}
 							}
 							break;
-						case -23:
+						case ItemIf:
 							PrintRTI("[-23 IF]");
 							ScId = 0;
 							CmReadIfItem(ref fldnameformat, ref fldname, ref ScId, ref ifres);
@@ -431,12 +431,12 @@ namespace EkRtfReport
 								Scs.CurrentScanInfo.IsCompleted = false;
 							}
 							break;
-						case -21:
-						case -3:
+						case ItemScanWhile:
+						case ItemScan:
 							PrintRTI("-3 -21 Scan or ScanWhile\r\n");
 							id = CmLastId;
 							ScId = 0;
-							if (id == -3)
+							if (id == ItemScan)
 							{
 								CmReadScanItem(ref fldnameformat, ref fldname, ref ScId);
 							}
