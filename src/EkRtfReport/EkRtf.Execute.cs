@@ -49,7 +49,6 @@ namespace EkRtfReport
 			LastBoundaryPnt = -1;
 			KwdPnt = -1;
 			OutTab = null;
-			int id;
 			ushort ScId = 0;
 
 			string fldname = "";
@@ -112,8 +111,7 @@ namespace EkRtfReport
 					// else, blocks), 0 is a variable, 1 a user defined function and 2 to 5
 					// constants. The switch below depends on that numbering.
 					Found = fldnum(ref flddescrip, ref Fmt);
-					string tst = "Type = " + Found + " Field = " + flddescrip + " Scan level = " + Scs.ScLevel + "\r\n";
-					PrintRTI(tst);
+					PrintRTI("Type = " + Found + " Field = " + flddescrip + " Scan level = " + Scs.ScLevel + "\r\n");
 					switch (Found)
 					{
 						case -27:
@@ -301,9 +299,8 @@ namespace EkRtfReport
 						case ItemScanFooter:
 						case ItemEndScan:
 							PrintRTI("-12 -4 ScanFooter or EndScan\r\n");
-							id = CmLastId;
 							ScId = 0;
-							if (id == ItemEndScan)
+							if (CmLastId == ItemEndScan)
 							{
 								CmReadEndScanItem(ref fldnameformat, ref fldname, ref ScId);
 							}
@@ -434,9 +431,8 @@ namespace EkRtfReport
 						case ItemScanWhile:
 						case ItemScan:
 							PrintRTI("-3 -21 Scan or ScanWhile\r\n");
-							id = CmLastId;
 							ScId = 0;
-							if (id == ItemScan)
+							if (CmLastId == ItemScan)
 							{
 								CmReadScanItem(ref fldnameformat, ref fldname, ref ScId);
 							}
