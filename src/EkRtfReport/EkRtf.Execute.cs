@@ -53,7 +53,7 @@ namespace EkRtfReport
 
 			string fldname = "";
 			int sp = 0;
-			bool ifres = false, resbool;
+			bool ifres = false, firstpass;
 			string flddescrip, fldnameformat, fldTxt;
 			EkRtfCons.EkFieldFormat Fmt;
 			int Found;
@@ -398,13 +398,13 @@ namespace EkRtfReport
 
 							// Outside any scan the if is always treated as a first pass. Inside a
 							// scan it inherits the pass state of the enclosing scan.
-							resbool = true;
+							firstpass = true;
 							if (Scs.ScLevel > 0)
 							{
-								resbool = Scs.CurrentScanInfo.FirstPass;
+								firstpass = Scs.CurrentScanInfo.FirstPass;
 							}
 							Scs.SetCurrentScan(ScId);
-							Scs.CurrentScanInfo.FirstPass = resbool;
+							Scs.CurrentScanInfo.FirstPass = firstpass;
 
 							// Brace balance is computed once per scan info and reused on later
 							// passes.
