@@ -1014,7 +1014,7 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				(UDFResult as EkReportVariable).AsString= FormatFloat("0000",(double)x.AsDate.Year);
+				(UDFResult as EkReportVariable).AsString= FormatFloat("0000",x.AsDate.Year);
 				break;
 			case -55:
 				if (!(Args[0] is EkDataField || Args[0] is EkReportVariable))
@@ -1027,7 +1027,7 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				(UDFResult as EkReportVariable).AsString= FormatFloat("00",(double)x.AsDate.Month);
+				(UDFResult as EkReportVariable).AsString= FormatFloat("00",x.AsDate.Month);
 				break;
 			case -56:
 				if (!(Args[0] is EkDataField || Args[0] is EkReportVariable))
@@ -1040,7 +1040,7 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				(UDFResult as EkReportVariable).AsString= FormatFloat("00",(double)x.AsDate.Day);
+				(UDFResult as EkReportVariable).AsString= FormatFloat("00",x.AsDate.Day);
 				break;
 			// DTOS builds YYYYMMDD text, so for example month 3 and day 7 appear as "03" and "07".
 			case -57:
@@ -1055,7 +1055,7 @@ namespace EkRtfReport
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
 				dt= x.AsDate;
-				(UDFResult as EkReportVariable).AsString= FormatFloat("0000",(double)dt.Year)+FormatFloat("00",(double)dt.Month)+FormatFloat("00",(double)dt.Day);
+				(UDFResult as EkReportVariable).AsString= FormatFloat("0000",dt.Year)+FormatFloat("00",dt.Month)+FormatFloat("00",dt.Day);
 				break;
 			// STOD expects exactly 8 characters. Characters 1-4 are the year, 5-6 the month and
 			// 7-8 the day, taken with the 1-based Copy.
