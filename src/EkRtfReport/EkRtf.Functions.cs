@@ -19,7 +19,7 @@ namespace EkRtfReport
 	/// </summary>
 	protected internal void DoFunctions(int udfnumber,object[] Args,object UDFResult,ref string ishexpr)
 	{
-		double sum, num1, num2, factor, product, frac;
+		double sum, value, whole, factor, product, frac, dividend, divisor, quotient, exponent;
 		EkDataType t, t2;
 		EkReportVariable x, y;
 		bool res, hasArg2, hasArg3;
@@ -391,11 +391,11 @@ namespace EkRtfReport
 				if (x.AsFloat==0d)
 					throw new Exception("Division by zero. Operation \"%\", expression "+ishexpr);
 				UDFArg2Var(Args[1],y,t2);
-				num1= x.AsFloat;
-				num2= y.AsFloat;
-				factor= Math.Truncate(num2/num1);
-				product= num1*factor;
-				(UDFResult as EkReportVariable).AsFloat= num2-product;
+				divisor= x.AsFloat;
+				dividend= y.AsFloat;
+				quotient= Math.Truncate(dividend/divisor);
+				product= divisor*quotient;
+				(UDFResult as EkReportVariable).AsFloat= dividend-product;
 				break;
 			// Addition. Number + number adds. String + string concatenates left then right. A
 			// DateTime combined with a number shifts the date by that many days, because a
@@ -770,7 +770,7 @@ namespace EkRtfReport
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
 				s= x.AsString;
-				num1= 0d;
+				value= 0d;
 				if (DecimalSeparator!=".")
 				{
 					pos= EkRtfBase.EkRtfBase.Pos(".",s);
@@ -780,13 +780,13 @@ namespace EkRtfReport
 				{
 					System.Globalization.NumberFormatInfo nf= System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.Clone() as System.Globalization.NumberFormatInfo;
 					AdjustFormatProvider(nf, false);
-					num1= Convert.ToDouble(s, nf);
+					value= Convert.ToDouble(s, nf);
 				}
 				catch
 				{
-					num1= 0d;
+					value= 0d;
 				}
-				(UDFResult as EkReportVariable).AsFloat= num1;
+				(UDFResult as EkReportVariable).AsFloat= value;
 				break;
 			// INT truncates toward zero, so -2.7 gives -2.
 			case -39:
@@ -800,8 +800,8 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				num1= x.AsFloat;
-				(UDFResult as EkReportVariable).AsFloat= Math.Truncate(num1);
+				value= x.AsFloat;
+				(UDFResult as EkReportVariable).AsFloat= Math.Truncate(value);
 				break;
 			// FRAC keeps the sign of the input: 2.75 gives 0.75 and -2.75 gives -0.75.
 			case -40:
@@ -815,8 +815,8 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				num1= x.AsFloat;
-				(UDFResult as EkReportVariable).AsFloat= num1-Math.Truncate(num1);
+				value= x.AsFloat;
+				(UDFResult as EkReportVariable).AsFloat= value-Math.Truncate(value);
 				break;
 			// ROUND rounds halves away from zero. It works on the absolute value and reapplies the
 			// sign afterwards.
@@ -842,31 +842,31 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				num1= x.AsFloat;
+				value= x.AsFloat;
 				sign= 1;
-				if (num1<0d)
+				if (value<0d)
 				{
-					num1= -num1;
+					value= -value;
 					sign= -1;
 				}
 				if (i==0)
 				{
-					num2= Math.Truncate(num1);
-					frac= num1-num2;
+					whole= Math.Truncate(value);
+					frac= value-whole;
 					if (frac>=0.5)
-						(UDFResult as EkReportVariable).AsFloat= sign*(num2+1);
+						(UDFResult as EkReportVariable).AsFloat= sign*(whole+1);
 					else
-						(UDFResult as EkReportVariable).AsFloat= sign*num2;
+						(UDFResult as EkReportVariable).AsFloat= sign*whole;
 				}
 				else
 				{
 					factor= EkRtfBase.EkRtfBase.ipwr(10d,i);
-					num2= Math.Truncate(num1*factor);
-					frac= num1*factor-num2;
+					whole= Math.Truncate(value*factor);
+					frac= value*factor-whole;
 					if (frac>=0.5)
-						(UDFResult as EkReportVariable).AsFloat= sign*(num2+1)/factor;
+						(UDFResult as EkReportVariable).AsFloat= sign*(whole+1)/factor;
 					else
-						(UDFResult as EkReportVariable).AsFloat= sign*num2/factor;
+						(UDFResult as EkReportVariable).AsFloat= sign*whole/factor;
 				}
 				break;
 			// NOW returns the current date and time. TODAY, in the next case, stores the current
@@ -1092,11 +1092,11 @@ namespace EkRtfReport
 				y= new EkReportVariable(this);
 				y.Local= true;
 				UDFArg2Var(Args[1],y,t2);
-				num1= y.AsFloat;
+				value= y.AsFloat;
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				(UDFResult as EkReportVariable).AsString= FormatFloat(x.AsString,num1).Trim();
+				(UDFResult as EkReportVariable).AsString= FormatFloat(x.AsString,value).Trim();
 				break;
 			// POWER uses Math.Pow, so negative bases with fractional exponents give NaN.
 			case -60:
@@ -1113,12 +1113,12 @@ namespace EkRtfReport
 				y= new EkReportVariable(this);
 				y.Local= true;
 				UDFArg2Var(Args[1],y,t2);
-				num2= y.AsFloat;
+				exponent= y.AsFloat;
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				num1= x.AsFloat;
-				(UDFResult as EkReportVariable).AsFloat= Math.Pow(num1,num2);
+				value= x.AsFloat;
+				(UDFResult as EkReportVariable).AsFloat= Math.Pow(value,exponent);
 				break;
 			// INTPOWER takes only the integer part of the exponent.
 			case -61:
@@ -1139,8 +1139,8 @@ namespace EkRtfReport
 				x= new EkReportVariable(this);
 				x.Local= true;
 				UDFArg2Var(Args[0],x,t);
-				num1= x.AsFloat;
-				(UDFResult as EkReportVariable).AsFloat= EkRtfBase.EkRtfBase.ipwr(num1,i);
+				value= x.AsFloat;
+				(UDFResult as EkReportVariable).AsFloat= EkRtfBase.EkRtfBase.ipwr(value,i);
 				break;
 			// IIF. The condition in Args[0] is used as a variable without any check, because case
 			// -66 produces it. Only the branch that is chosen is type-checked and evaluated: 1
