@@ -493,11 +493,11 @@ namespace EkRtfReport
 			int localsSize = 0;
 			ushort Mn = 0;
 			object[] tmpParamsArray = new object[] { };
-			object[] tmpSubraArray = new object[] { };
-			int i, regTop, sTop, sSize, fNum, ln, cnt, l;
+			object[] tmpArgsArray = new object[] { };
+			int i, regTop, argNum, sSize, fNum, ln, iifNum, mainNum;
 			regTop = -1; sSize = 0;
 			Array.Resize(ref tmpParamsArray, 0);
-			Array.Resize(ref tmpSubraArray, 0);
+			Array.Resize(ref tmpArgsArray, 0);
 			localsSize = 0;
 			Array.Resize(ref localsArray, 0);
 			s1 = false;
@@ -549,14 +549,14 @@ namespace EkRtfReport
 							CmReadExprEndItem();
 							break;
 						case ItemExecuteUdf:
-							CmReadExecuteUDFItem(out fNum, out ln, out cnt, out sTop, out l);
-							Array.Resize(ref tmpSubraArray, ln);
+							CmReadExecuteUDFItem(out fNum, out ln, out iifNum, out argNum, out mainNum);
+							Array.Resize(ref tmpArgsArray, ln);
 							// Takes the top ln entries as arguments in their original order. The
 							// call result replaces them as one null slot.
 							for (i = ln - 1; i >= 0; i--)
-								tmpSubraArray[i] = tmpParamsArray[regTop - ln + i + 1];
-							if (fNum < 0) InitFunctions(fNum, tmpSubraArray, ln, ref rc.Field);
-							tmpSubraArray = null;
+								tmpArgsArray[i] = tmpParamsArray[regTop - ln + i + 1];
+							if (fNum < 0) InitFunctions(fNum, tmpArgsArray, ln, ref rc.Field);
+							tmpArgsArray = null;
 							regTop = regTop - ln;
 							regTop++;
 							if (sSize < regTop + 1) {
@@ -579,7 +579,7 @@ namespace EkRtfReport
 					i++;
 				}
 				tmpParamsArray = null;
-				tmpSubraArray = null;
+				tmpArgsArray = null;
 				localsArray = null;
 			}
 		}
