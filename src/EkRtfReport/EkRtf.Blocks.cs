@@ -207,7 +207,7 @@ namespace EkRtfReport
 { 
 			bool s1 = false, s2 = false; 
 			EkRowContent rc;
-			int ii, tmpBalance, tmpLevel;
+			int stopId, tmpBalance, tmpLevel;
 			bool Break;
 			string s = "";
 			rc = new EkRowContent();
@@ -240,7 +240,7 @@ namespace EkRtfReport
 			}
 			tmpBalance = CountStringBalance(MPar);
 			// The stop item depends on whether the scan has a footer.
-			if (Scs.CurrentScanInfo.IsFooter) ii = ItemScanFooter; else ii = ItemEndScan;
+			if (Scs.CurrentScanInfo.IsFooter) stopId = ItemScanFooter; else stopId = ItemEndScan;
 			Break = false;
 			while (!Break) {
 				CmReadItemInfo();
@@ -252,12 +252,12 @@ namespace EkRtfReport
 					case ItemScanFooter:
 						CmReadScanFooterItem(ref fldoutstr, ref MPar, ref Mn);
 						tmpBalance += CountStringBalance(fldoutstr);
-						if (ii == ItemScanFooter) Break = true;
+						if (stopId == ItemScanFooter) Break = true;
 						break;
 					case ItemEndScan:
 						CmReadEndScanItem(ref fldoutstr, ref MPar, ref Mn);
 						tmpBalance += CountStringBalance(fldoutstr);
-						if (ii == ItemEndScan)Break = true;
+						if (stopId == ItemEndScan)Break = true;
 						break;
 					case ItemEndIf:
 						CmReadEndIfItem(ref fldoutstr, ref MPar, ref Mn);
