@@ -429,8 +429,8 @@ namespace EkRtfReport
 			while (tmpLevel > 0) {
 				CmReadItemInfo();
 				// Structural items reset the current scan by Mn. Plain items and expressions,
-				// which clear Break, do not.
-				bool Break = true;
+				// which clear resetScan, do not.
+				bool resetScan = true;
 				switch (CmLastId) {
 					case ItemScan:
 						CmReadScanItem(ref fldoutstr, ref MPar, ref Mn);
@@ -448,7 +448,7 @@ namespace EkRtfReport
 						// The expression body is stepped over without evaluation.
 						CmStream.Position += CmSkip;
 						while (CmLastId != ItemEndExpression) { CmReadItemInfo(); CmStream.Position += CmSkip; }
-						Break = false;
+						resetScan = false;
 						break;
 					case ItemEndScan:
 						CmReadEndScanItem(ref fldoutstr, ref MPar, ref Mn);
@@ -463,11 +463,11 @@ namespace EkRtfReport
 						break;
 					default:
 						CmStream.Position += CmSkip;
-						Break = false;
+						resetScan = false;
 						break;
 				}
 
-				if (Break) {
+				if (resetScan) {
 					Scs.CurrentScanInfo.FirstPass = true;
 					Scs.SetCurrentScan(Mn);
 				}
@@ -593,7 +593,7 @@ namespace EkRtfReport
 			int tmpLevel = 1;
 			while (tmpLevel > 0) {
 				CmReadItemInfo();
-				bool Break = true;
+				bool resetScan = true;
 				switch (CmLastId) {
 					case ItemScan:
 						tmpLevel++;
@@ -611,7 +611,7 @@ namespace EkRtfReport
 						break;
 					case ItemExpression:
 						InitSkipUDF();
-						Break = false;
+						resetScan = false;
 						break;
 					case ItemEndScan:
 						tmpLevel--;
@@ -625,10 +625,10 @@ namespace EkRtfReport
 						break;
 					default:
 						CmStream.Position += CmSkip;
-						Break = false;
+						resetScan = false;
 						break;
 				}
-				if (Break) {
+				if (resetScan) {
 					Scs.CurrentScanInfo.FirstPass = true;
 					Scs.SetCurrentScan(Mn);
 				}
