@@ -170,18 +170,18 @@ namespace EkRtfReport
             // commands.
             string ts=tst.ToUpper();
             			// auto scan begin
-            if ((EkRtfBase.EkRtfBase.Copy(ts, 1, 5) == ("SCAN(")) && (EkRtfBase.EkRtfBase.Pos(")", ts) > 5)) { result = -3; return result; };
+            if ((EkRtfBase.EkRtfBase.Copy(ts, 1, 5) == ("SCAN(")) && (EkRtfBase.EkRtfBase.Pos(")", ts) > 5)) { result = ItemScan; return result; };
             		// auto scan entry
-            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 9) == ("SCANENTRY")) { result = -11; return result; };
+            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 9) == ("SCANENTRY")) { result = ItemScanEntry; return result; };
             	// scan footer
-            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 10) == ("SCANFOOTER")) { result = -12; return result; };
+            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 10) == ("SCANFOOTER")) { result = ItemScanFooter; return result; };
             // auto scan end
-            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 7) == ("ENDSCAN")) { result = -4; return result; };
+            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 7) == ("ENDSCAN")) { result = ItemEndScan; return result; };
 
             // Pos is 1-based. For "IF(" the ")" must come after position 4, so "IF()" with nothing
             // inside is not taken as an if.
-            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 3) == ("IF(") && (EkRtfBase.EkRtfBase.Pos(")", ts) > 4)) { result = -23; return result; };
-            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 5) == ("ENDIF")) { result = -24; return result; };
+            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 3) == ("IF(") && (EkRtfBase.EkRtfBase.Pos(")", ts) > 4)) { result = ItemIf; return result; };
+            if (EkRtfBase.EkRtfBase.Copy(ts, 1, 5) == ("ENDIF")) { result = ItemEndIf; return result; };
             // "ELSE" is tested after "ENDIF" and before "ELSIF(". Any text starting with ELSE that
             // is not an ELSIF( with a closing bracket is classed as else. ELSIF with a closing
             // bracket is only reached because it is tested next, which means a text like
@@ -201,11 +201,11 @@ namespace EkRtfReport
             // unless the first item was already code -5.
             if ((allfields != null ? allfields.Length : 0)>0 && result != -5)
             {
-                result = -13;
+                result = ItemExpression;
             }
             // For a single plain item, tst is narrowed to that item. For -5 and -13 the full text
             // is kept for later parsing.
-            if ((result != -5) && (result != -13))
+            if ((result != -5) && (result != ItemExpression))
             {
                 tst = rootexpr;
             };
@@ -332,7 +332,7 @@ namespace EkRtfReport
                 ArrayList tmpargs;
                 switch (fnum)
                 {
-                case -13: /* expression */
+                case ItemExpression: /* expression */
                     tmpargs = new ArrayList();
                     // ConvertExpression rewrites the text before the function-name lookup, the
                     // same way ProcessExpression does.
@@ -768,7 +768,7 @@ namespace EkRtfReport
             SplitArgs(s, ref args);
             switch (ItemId)
             {
-            case -11: /* scanentry */
+            case ItemScanEntry: /* scanentry */
                 if (Scs.ScLevel > 0)
                 {
                     if (Scs.CurrentTopScanInfo.IsEntry)
@@ -788,7 +788,7 @@ namespace EkRtfReport
                 };
                 break;
 
-            case -3: /* scan */
+            case ItemScan: /* scan */
                 //read parameters
                 makenewpage = false;
                 foldeof = false;
@@ -957,7 +957,7 @@ namespace EkRtfReport
             }
             switch (ItemId)
             {
-            case -12:
+            case ItemScanFooter:
                 { //call for processing scanfooter
                     //Description:=< afterscan (выражения)>
                     if (Scs.ScLevel > 0)
@@ -993,7 +993,7 @@ namespace EkRtfReport
                     break;
                 }
 
-            case -4:
+            case ItemEndScan:
                 { //call for processing endscan
                     //Description:<endscan>
                     if (Scs.ScLevel > 0)
