@@ -136,7 +136,7 @@ namespace EkRtfReport
                         if ((Args[j] is string))
                         {
                             vname = (string)(Args[j]);
-                            if (VarList.ContainsKey((object)vname))
+                            if (VarList.ContainsKey(vname))
                             {
                                 Args[j] = VarList[vname];
                             }
@@ -316,7 +316,7 @@ namespace EkRtfReport
             }
 
             EkRtfCons.EkFieldFormat dummy_fmt = new EkRtfCons.EkFieldFormat(0, 0, 0, 0, 0);
-            for (int i = 0; i <= (int)(udfargs.Count) - 1; i++)
+            for (int i = 0; i <= udfargs.Count - 1; i++)
             {
                 string s = (string)(udfargs[i]);
                 int fnum = this.fldnum(ref s, ref dummy_fmt);
@@ -393,7 +393,7 @@ namespace EkRtfReport
                 }
             }
             //call for udf
-            this.CmSaveExecuteUDFItem(udfnumber, (int)(udfargs.Count), iifnumber, MainArgNumber, MainUdfNumber);
+            this.CmSaveExecuteUDFItem(udfnumber, udfargs.Count, iifnumber, MainArgNumber, MainUdfNumber);
             PrintRTI("In ProcessUDFArgs");
         }
         /// <summary>
@@ -823,7 +823,7 @@ namespace EkRtfReport
                 // the expression checks below.
                 i = 1;
                 removenext = false;
-                while (i <= (int)(args.Count) - 1)
+                while (i <= args.Count - 1)
                 {
                     if (removenext)
                     { 
@@ -893,7 +893,7 @@ namespace EkRtfReport
                 break;
             }
             //extra checkings for all expressions
-            for (i = 1; i <= (int)(args.Count) - 1; i++)
+            for (i = 1; i <= args.Count - 1; i++)
             {
                 tmpargs.Clear();
     		    s = (string)(args[i]);
@@ -910,7 +910,7 @@ namespace EkRtfReport
                 {
                 // For function -4, every argument must be a plain report variable.
                 case -4:
-                    for(int j=0;j<=(int)(tmpargs.Count)-1;j++)
+                    for(int j=0;j<=tmpargs.Count-1;j++)
                     {
                         buf=(string)(tmpargs[j]);
                         int tmpnum=this.fldnum(ref buf,ref tmpfmt);
