@@ -305,7 +305,7 @@ namespace EkRtfReport
             PrintRTI("In ProcessUDFArgs udfnumber=" + udfnumber.ToString());
             string txt = "";
             int newiif = 0;
-            int recUmdf = 0;
+            int subudfnum = 0;
 
             //extra handling for IIF
             if (udfnumber == -62)
@@ -337,9 +337,9 @@ namespace EkRtfReport
                     // ConvertExpression rewrites the text before the function-name lookup, the
                     // same way ProcessExpression does.
                     s = ConvertExpression(ref s, eoDotAsColon);
-                    if (!this.ProcessUDFName(s, tmpargs, out recUmdf))
+                    if (!this.ProcessUDFName(s, tmpargs, out subudfnum))
                         throw new Exception("Function not found: " + s);
-                    this.ProcessUDFArgs(recUmdf, tmpargs, newiif, i, udfnumber);
+                    this.ProcessUDFArgs(subudfnum, tmpargs, newiif, i, udfnumber);
                     break;
 
                 case -1:
@@ -356,9 +356,9 @@ namespace EkRtfReport
 
                 case 1:  /* udf  correct UDF name */
                     tmpargs = new ArrayList();
-                    if (!this.ProcessUDFName(s, tmpargs, out recUmdf))
+                    if (!this.ProcessUDFName(s, tmpargs, out subudfnum))
                         throw new Exception("Function not found: " + s);
-                    this.ProcessUDFArgs(recUmdf, tmpargs, newiif, i, udfnumber); 
+                    this.ProcessUDFArgs(subudfnum, tmpargs, newiif, i, udfnumber); 
                     break;
 
                 case 3:
@@ -412,7 +412,7 @@ namespace EkRtfReport
             bool writeonscanfooter;
     		System.Collections.ArrayList args=new System.Collections.ArrayList();
             System.Collections.ArrayList tmpargs = new System.Collections.ArrayList();
-            int fmtfun;
+            int udfnumber;
             string s;
             string st1;
 
@@ -468,16 +468,16 @@ namespace EkRtfReport
             //get just udf;consts - no field names
             st1 = (args[0] as string).Trim();
             tmpargs.Clear();
-            // The return value is not checked, so fmtfun may hold any value for an unknown name.
-            this.ProcessUDFName(st1,tmpargs,out fmtfun);
+            // The return value is not checked, so udfnumber may hold any value for an unknown name.
+            this.ProcessUDFName(st1,tmpargs,out udfnumber);
             //process IfSemi 
 
             s = ""; // saved text until formats are supported in IF expression
 
             EkRtfCons.EkFieldFormat ExprFmt = new EkRtfCons.EkFieldFormat(0, 0, 0, 0, 0);
 
-            this.CmSaveExprBeginItem(this.ProcessUDFExprBegin(fmtfun, ref st1, ref s, ref ExprFmt),disablesave,writeonscanfooter, Scs.CurrentScanNum);
-            this.ProcessUDFArgs(fmtfun, tmpargs, 0, 0, 0);
+            this.CmSaveExprBeginItem(this.ProcessUDFExprBegin(udfnumber, ref st1, ref s, ref ExprFmt),disablesave,writeonscanfooter, Scs.CurrentScanNum);
+            this.ProcessUDFArgs(udfnumber, tmpargs, 0, 0, 0);
             this.CmSaveExprEndItem();
 
             MCMpos = this.CmPos;
@@ -561,7 +561,7 @@ namespace EkRtfReport
             System.Collections.ArrayList tmpargs = new System.Collections.ArrayList();
             string fstr = "";
             string s;
-            int fmtfun;
+            int udfnumber;
             string st1;
 
     		// Описание:=< If(логическое выражение) > или <Else>  или <Endif>
@@ -592,15 +592,15 @@ namespace EkRtfReport
             {    //get just udf;consts - no field names
                 expr = (args[0] as string).Trim();
                 tmpargs.Clear();
-                this.ProcessUDFName(expr, tmpargs, out fmtfun);
+                this.ProcessUDFName(expr, tmpargs, out udfnumber);
             }
             //process IfSemi
             fstr = "";
 
             EkRtfCons.EkFieldFormat ExprFmt = new EkRtfCons.EkFieldFormat(0, 0, 0, 0, 0);
 
-            this.CmSaveExprBeginItem(ProcessUDFExprBegin(fmtfun, ref expr, ref fstr, ref ExprFmt), disablesave, writeonscanfooter, Scs.CurrentScanNum);
-            this.ProcessUDFArgs(fmtfun, tmpargs, 0, 0, 0);
+            this.CmSaveExprBeginItem(ProcessUDFExprBegin(udfnumber, ref expr, ref fstr, ref ExprFmt), disablesave, writeonscanfooter, Scs.CurrentScanNum);
+            this.ProcessUDFArgs(udfnumber, tmpargs, 0, 0, 0);
             this.CmSaveExprEndItem();
 
             // MCMpos is taken after the condition items, so the scope starts at the if item rather
@@ -665,13 +665,13 @@ namespace EkRtfReport
             bool writeonscanfooter;
 
 			System.Collections.ArrayList args;
-            int fmtfun;
+            int udfnumber;
 
             PrintRTI("In ProcessUDF infldname=[" + infldname + "] source expression=[" + inishexpr + "]");
             disablesave = true;
             writeonscanfooter = false;
             args=new System.Collections.ArrayList();
-            if (!ProcessUDFName(infldname, args,out fmtfun))
+            if (!ProcessUDFName(infldname, args,out udfnumber))
             {
                 if (eoClearMissedFields)
                 { this.CmSaveRawItem(ref infldoutstr); }
@@ -682,13 +682,13 @@ namespace EkRtfReport
             }
 
             //check format and expression conformity
-            if (!CheckUdfFormat(ref fmtfun,ref infmtvar))
+            if (!CheckUdfFormat(ref udfnumber,ref infmtvar))
             {
                 throw new Exception("Format function " + FEkFormats.EkBaseFormatsArr[infmtvar.FmtNumber].Name + " doesn't conform to it's expression: " + infldname);
             }
 
-            this.CmSaveExprBeginItem(ProcessUDFExprBegin(fmtfun, ref inishexpr, ref infldoutstr, ref infmtvar), disablesave, writeonscanfooter, Scs.CurrentScanNum);
-            this.ProcessUDFArgs(fmtfun, args, 0, 0, 0);
+            this.CmSaveExprBeginItem(ProcessUDFExprBegin(udfnumber, ref inishexpr, ref infldoutstr, ref infmtvar), disablesave, writeonscanfooter, Scs.CurrentScanNum);
+            this.ProcessUDFArgs(udfnumber, args, 0, 0, 0);
             this.CmSaveExprEndItem();
             PrintRTI("EXIT ProcessUDF");
         }
