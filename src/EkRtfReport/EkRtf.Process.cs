@@ -698,8 +698,8 @@ namespace EkRtfReport
         /// </summary>
         protected internal void  ProcessExpression(ref string ex,ref string infldoutstr,ref EkRtfCons.EkFieldFormat infmtvar)
         {
-            string errorname = ConvertExpression(ref ex, eoDotAsColon);
-            ProcessUDF(ref errorname, ref ex,ref infldoutstr, ref infmtvar);
+            string udfname = ConvertExpression(ref ex, eoDotAsColon);
+            ProcessUDF(ref udfname, ref ex,ref infldoutstr, ref infmtvar);
         }
         /// <summary>
         /// Writes an RTF HYPERLINK field. The input is "url|caption". With no "|", both parts are
@@ -749,7 +749,7 @@ namespace EkRtfReport
             writeonscanfooter = true;
             string datasetname;
             bool makenewpage;
-            bool foldeof;
+            bool noeof;
             bool datasetnamesent;
             bool whilesent;
             bool removenext;
@@ -791,7 +791,7 @@ namespace EkRtfReport
             case ItemScan: /* scan */
                 //read parameters
                 makenewpage = false;
-                foldeof = false;
+                noeof = false;
                 datasetnamesent = false;
                 whilesent = false;
                 whileudfnum = 0;
@@ -841,7 +841,7 @@ namespace EkRtfReport
                         }
                         else if ("noeof" == buf)
                         {
-                            foldeof = true;
+                            noeof = true;
                             removenext = true;
                         }
                         else if (buf.Length > 7 && ("while(" == EkRtfBase.EkRtfBase.Copy(buf, 1, 6)) && ')' == buf[buf.Length - 1])
@@ -881,12 +881,12 @@ namespace EkRtfReport
                 if (whilesent)
                 {
                     this.CmSaveScanWhileItem(ref fldoutstr, ref MPar, Scs.ScCount + 1);
-                    Scs.EnterScan(MCMpos, Pnt, startnewscanby, makenewpage, foldeof, true, whilestr, 0);
+                    Scs.EnterScan(MCMpos, Pnt, startnewscanby, makenewpage, noeof, true, whilestr, 0);
                 }
                 else
                 {
                     this.CmSaveScanItem(ref fldoutstr, ref MPar, Scs.ScCount + 1);
-                    Scs.EnterScan(MCMpos, Pnt, startnewscanby, makenewpage, foldeof, false, "", 0);
+                    Scs.EnterScan(MCMpos, Pnt, startnewscanby, makenewpage, noeof, false, "", 0);
                 }
                 if (LastBoundaryPnt == -1)
                     LastBoundaryPnt = KwdPnt;
