@@ -624,8 +624,7 @@ namespace EkRtfReport
 
             // Описание:=< If(логическое выражение) > или <Else>  или <Endif>  // < > - необязательный параметр
             System.Collections.ArrayList args = new System.Collections.ArrayList();
-            var s = fldname;
-            SplitArgs(s, ref args);
+            SplitArgs(fldname, ref args);
             if (args.Count > 1)
             {
                 throw new Exception("Illegal using of \"endif\" command: " + fldname);
@@ -760,7 +759,6 @@ namespace EkRtfReport
             string scanword;
             EkRtfCons.EkFieldFormat dummy_fmt = new EkRtfCons.EkFieldFormat(0, 0, 0, 0, 0);
             EkRtfCons.EkFieldFormat tmpfmt = new EkRtfCons.EkFieldFormat(0, 0, 0, 0, 0);
-            int fmtbegin;
             EkRtfBase.EkReportDataItem startnewscanby;
             System.Collections.ArrayList args = new System.Collections.ArrayList();
             System.Collections.ArrayList tmpargs = new System.Collections.ArrayList();
@@ -905,8 +903,7 @@ namespace EkRtfReport
 
                 if (!this.ProcessUDFName(s,tmpargs,out tmpudfnum))
                     throw new Exception("Function not found: "+(string)(args[i]));
-                fmtbegin=tmpudfnum;
-                switch (fmtbegin)
+                switch (tmpudfnum)
                 {
                 // For function -4, every argument must be a plain report variable.
                 case -4:
