@@ -47,7 +47,7 @@ namespace EkRtfReport
                 _graphics = Graphics.FromImage(_image);
             }
             catch {
-                bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb);
+                bm = new Bitmap(_image.Width, _image.Height,PixelFormat.Format32bppArgb);
                 bm.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
                 _graphics = Graphics.FromImage(bm);
@@ -96,11 +96,11 @@ namespace EkRtfReport
             // example, with a native 7938 and a new 3969, the goal halves. A value of zero or less
             // keeps the native size.
             if ((_lf.SizeXmm!=SizeXmm)&&(_lf.SizeXmm>0)) {
-                SizeXt = (double) ((SizeXt)*_lf.SizeXmm/SizeXmm);
+                SizeXt = SizeXt*_lf.SizeXmm/SizeXmm;
             }
 
             if ((_lf.SizeYmm!=SizeYmm)&&(_lf.SizeYmm>0)) {
-                SizeYt = (double) ((SizeYt)*_lf.SizeYmm/SizeYmm);
+                SizeYt = SizeYt*_lf.SizeYmm/SizeYmm;
             }
 
 
@@ -158,7 +158,7 @@ namespace EkRtfReport
             // The border colour is registered with the document colour table even when there is no
             // border, and its table index is used for \brdrcf.
             _colortable = @"\red" + (ColorTable[_lf.Border.ColorIndex].r).ToString() + @"\green" + (ColorTable[_lf.Border.ColorIndex].g).ToString() + @"\blue" + (ColorTable[_lf.Border.ColorIndex].b).ToString() + ";";
-            ct = (int)RTFColor.UseColor(_colortable);
+            ct = RTFColor.UseColor(_colortable);
             if (_lf.Border.BrType!=EkImageBorderType.brNone) {
                 // BorderTwips is expected to already be in twips. It is written through ToString,
                 // so it is not rounded here.
@@ -190,11 +190,11 @@ namespace EkRtfReport
             count = 0;
                 while (!(count > (NumBytes - 1)))
                 {
-                    byte InChar = (byte) Source[(count)];
+                    byte InChar = Source[count];
 
-                    byte B1 = (byte) normal[((InChar & 240) >> 4)];
+                    byte B1 = normal[((InChar & 240) >> 4)];
 
-                    byte B2 = (byte) normal[(InChar & 15)];
+                    byte B2 = normal[(InChar & 15)];
 
                     Dest[(count + count)] = B1;
 
@@ -222,7 +222,7 @@ namespace EkRtfReport
 					gr = Graphics.FromImage(_image);
 				}
 				catch {
-					bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb);
+					bm = new Bitmap(_image.Width, _image.Height,PixelFormat.Format32bppArgb);
 					bm.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
 					gr = Graphics.FromImage(bm);
@@ -290,7 +290,7 @@ namespace EkRtfReport
                 }
                 catch
                 {
-                    bm = new Bitmap((int)_image.Width, (int)_image.Height,PixelFormat.Format32bppArgb );
+                    bm = new Bitmap(_image.Width, _image.Height,PixelFormat.Format32bppArgb );
                     bm.SetResolution(_image.HorizontalResolution, _image.VerticalResolution);
 
                     gr = Graphics.FromImage(bm);
@@ -440,7 +440,7 @@ namespace EkRtfReport
 					}
 					case 6: {
 						// A null value writes an empty link, so the link group is still emitted.
-						if ((object)ReportData[DataIndex].GetItemByIndex(FieldIndex) != null)
+						if (ReportData[DataIndex].GetItemByIndex(FieldIndex) != null)
 							WriteLink(ReportData[DataIndex].GetItemByIndex(FieldIndex).ToString(), ref soutrtf);
 						else
 							WriteLink("", ref soutrtf);
