@@ -33,7 +33,6 @@ namespace EkRtfReport
             double HorzRes = 0;
             double VertRes = 0;
             EkImageFormat _lf;
-            EkImageFormat oldlf;
             EkImageFormatArgs NewLogFormat;
             string _colortable;
             int ct;
@@ -70,10 +69,6 @@ namespace EkRtfReport
             SizeYt = _image.Height * 1440 / VertRes;
 
             _lf = new EkImageFormat((ushort)_image.Width, (ushort)_image.Height, SizeXmm, SizeYmm);
-
-            // Keeps the size computed before the handler runs, so a change made by the handler can
-            // be detected below.
-            oldlf = _lf;
 
             // The handler may replace the format or change its size and border. FormatIndex tells
             // it which image format of the field applies.
@@ -162,8 +157,7 @@ namespace EkRtfReport
             if (_lf.Border.BrType!=EkImageBorderType.brNone) {
                 // BorderTwips is expected to already be in twips. It is written through ToString,
                 // so it is not rounded here.
-                _colortable = sout + @"\brdrw" + (_lf.BorderTwips).ToString().Trim() + @"\brdrcf" + (ct).ToString().Trim();
-                sout = _colortable;
+                sout = sout + @"\brdrw" + (_lf.BorderTwips).ToString().Trim() + @"\brdrcf" + (ct).ToString().Trim();
             }
             _lf = null;
             sout = sout + " ";
