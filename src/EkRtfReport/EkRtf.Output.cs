@@ -173,7 +173,7 @@ namespace EkRtfReport
 
 
             // These are the ASCII codes for '0'-'9' and 'A'-'F', indexed by nibble value.
-            byte[] normal = new byte[] { 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 65, 66, 67, 68, 69, 70 };
+            byte[] hexDigits = new byte[] { 48, 49, 50, 51, 52, 53, 54, 55, 56, 57, 65, 66, 67, 68, 69, 70 };
 
             int NumBytes = (Source != null) ? Source.Length : 0;
 
@@ -186,13 +186,9 @@ namespace EkRtfReport
                 {
                     byte InChar = Source[count];
 
-                    byte B1 = normal[((InChar & 240) >> 4)];
+                    Dest[(count + count)] = hexDigits[((InChar & 240) >> 4)];
 
-                    byte B2 = normal[(InChar & 15)];
-
-                    Dest[(count + count)] = B1;
-
-                    Dest[((count + count) + 1)] = B2;
+                    Dest[((count + count) + 1)] = hexDigits[(InChar & 15)];
 
                     count = count + 1;
                 }
