@@ -327,16 +327,14 @@ namespace EkRtfReport
         /// Writes a complete {\pict ...} group. Zero-size images are skipped entirely, so no empty
         /// picture group is written.
         /// </summary>
-        protected internal void WritePictureWMF(Image b1, ref EkFieldFormat fmt) {
-			if ((b1.Width==0) || (b1.Height==0)) {
+        protected internal void WritePictureWMF(Image img, ref EkFieldFormat fmt) {
+			if ((img.Width==0) || (img.Height==0)) {
 				return;
 			}
 
-			string header = GetImagePrefix(b1,0,ref fmt);
+			wr(GetImagePrefix(img,0,ref fmt));
 
-			wr(header);
-
-			byte[] s = this.CreateRtfImageWMF(b1);
+			byte[] s = this.CreateRtfImageWMF(img);
 
 			// The hex data is written as a raw byte block directly after the prefix. The closing
 			// brace balances the "{" from GetImagePrefix.
@@ -347,16 +345,14 @@ namespace EkRtfReport
 			s = null;
 			}
 
-		protected internal void WritePictureEMF(Image b1, ref EkFieldFormat fmt) {
-			if ((b1.Width==0) || (b1.Height==0)) {
+		protected internal void WritePictureEMF(Image img, ref EkFieldFormat fmt) {
+			if ((img.Width==0) || (img.Height==0)) {
 				return;
 			}
 
-			string header = GetImagePrefix(b1,1,ref fmt);
+			wr(GetImagePrefix(img,1,ref fmt));
 
-			wr(header);
-
-			byte[] s = this.CreateRtfImageEMF(b1);
+			byte[] s = this.CreateRtfImageEMF(img);
 
 			wrBlock(s,0,s!=null ? s.Length : 0);
 
