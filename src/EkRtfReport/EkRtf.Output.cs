@@ -496,7 +496,7 @@ namespace EkRtfReport
 		/// MakeFloatString. Other formats are handled one by one, and any unlisted format throws.
 		/// </summary>
 		protected internal void WriteVarRTF(ref string s, ref EkFieldFormat fmt, ref string soutrtf) {
-			string varname, quot;
+			string dtfmt, quot;
             string fln = Convert.ToString(Lang);
 
 			if (FEkFormats.EkBaseFormatsArr[fmt.FmtNumber].IsFloat)
@@ -533,16 +533,16 @@ namespace EkRtfReport
 							{
 								if (IsQuoted(quot))
 								{
-									varname = EkRtfBase.EkRtfBase.Copy(quot,2,quot.Length -2);
+									dtfmt = EkRtfBase.EkRtfBase.Copy(quot,2,quot.Length -2);
 								}
 								else
 								{
-									varname = VarByName(quot).AsString;
+									dtfmt = VarByName(quot).AsString;
 								}
 							}
 							else
-								varname="";
-								s = Convert.ToDateTime(s).ToString(varname);
+								dtfmt="";
+								s = Convert.ToDateTime(s).ToString(dtfmt);
 
 							wr("\\lang" + fln + @" " + txt2rtf(s)+soutrtf);
 
@@ -761,8 +761,7 @@ namespace EkRtfReport
 
             if (output is bool)
             {
-                var sout = ((bool)output) ? TrueValue : FalseValue;
-                return sout;
+                return ((bool)output) ? TrueValue : FalseValue;
             }
             else if (output is DateTime)
             {
@@ -803,7 +802,7 @@ namespace EkRtfReport
                 return (s);
 
             }else{
-                string quot, varname;
+                string quot, dtfmt;
                 // Trailing spaces from fixed-width columns are removed before formatting.
                 var s = output.ToString().TrimEnd(' ');
 				if (FEkFormats.EkBaseFormatsArr[fmt.FmtNumber].IsFloat)
@@ -825,17 +824,17 @@ namespace EkRtfReport
 								{
 									if (IsQuoted(quot))
 									{
-										varname = EkRtfBase.EkRtfBase.Copy(quot, 2, quot.Length - 2);
+										dtfmt = EkRtfBase.EkRtfBase.Copy(quot, 2, quot.Length - 2);
 									}
 									else
 									{
-										varname = VarByName(quot).AsString;
+										dtfmt = VarByName(quot).AsString;
 									}
 								}
 								else
-									varname="";
+									dtfmt="";
 
-								s = Convert.ToDateTime(s).ToString(varname);
+								s = Convert.ToDateTime(s).ToString(dtfmt);
 								break;
 							}
 						case 10:
@@ -867,7 +866,7 @@ namespace EkRtfReport
 		/// </summary>
 		protected internal void OutVar() {
 			EkRowContent R;
-			string varname;
+			string varvalue;
 
 			
 			R = new EkRowContent();
@@ -884,9 +883,9 @@ namespace EkRtfReport
                 wr(R.stestf);
                 return;
             }
-			varname = VarByName(R.Field).AsString;
+			varvalue = VarByName(R.Field).AsString;
 
-            WriteVarRTF(ref varname, ref R.fmt, ref R.sout);
+            WriteVarRTF(ref varvalue, ref R.fmt, ref R.sout);
 		}
 
         /// <summary>
