@@ -952,7 +952,7 @@ namespace EkRtfReport
 							MyCreated[MyCount - 1] = ArgStack[ArgStackPos];
 							break;
 						}
-                    case -15:
+                    case ItemExecuteUdf:
                         {
                             CmReadExecuteUDFItem(out clsn, out argcnt, out clsi, out fn, out clse);
 
@@ -1178,7 +1178,7 @@ namespace EkRtfReport
 
                         #region endexec
 
-                        case -14:
+                        case ItemEndExpression:
                             {
                                 CmReadExprEndItem();
                                 break;
@@ -1188,7 +1188,7 @@ namespace EkRtfReport
 
                         #region execute
 
-                        case -15:
+                        case ItemExecuteUdf:
                             {
                                 CmReadExecuteUDFItem(out clsn, out argcnt, out clsi, out fn, out clse);
 
@@ -1298,14 +1298,14 @@ namespace EkRtfReport
 
                         default:
                             {
-                                if (CmLastId != -14)
+                                if (CmLastId != ItemEndExpression)
                                 {
                                     throw new Exception("Undefined argument in UDF");
                                 }
                                 break;
                             }
                     }
-                } while (CmLastId != -14);
+                } while (CmLastId != ItemEndExpression);
 
 
                 // endid marks an expression whose result is written to the document. Otherwise
