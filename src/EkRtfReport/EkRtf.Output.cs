@@ -1005,13 +1005,13 @@ namespace EkRtfReport
 		/// according to the last function's result type.
 		/// </summary>
 		protected internal void OutUDF() {
-			bool endid;
+			bool indocument;
 			bool ManageResultTmp = false;
 			EkRowContent R;
 			EkRowContent RDataCol;
 			object[] ArgStack = new object[0];
 			UInt16 i;
-			UInt16 MyCount;
+			UInt16 scannum;
 			object[] MyCreated = new object[0];
 			object[] ArgStackNested = new object[0];
 			object ReturnVar;
@@ -1029,18 +1029,18 @@ namespace EkRtfReport
 			Array.Resize(ref iifstack, 0);
 			ReturnVar = null;
 
-			endid = false;
-			MyCount = 0;
+			indocument = false;
+			scannum = 0;
 
             R = new EkRowContent();
             RDataCol = new EkRowContent();
             
 			
 
-			CmReadExprBeginItem(ref R, ref endid, ref ManageResultTmp, ref MyCount);
+			CmReadExprBeginItem(ref R, ref indocument, ref ManageResultTmp, ref scannum);
 
-            // Tells Scs how many temporaries this expression declared.
-            Scs.SetCurrentScan(MyCount);
+            // Makes the scan this expression belongs to the current one.
+            Scs.SetCurrentScan(scannum);
 
             try
             {
@@ -1308,9 +1308,9 @@ namespace EkRtfReport
                 } while (CmLastId != ItemEndExpression);
 
 
-                // endid marks an expression whose result is written to the document. Otherwise
+                // indocument marks an expression whose result is written to the document. Otherwise
                 // only side effects and ManageResult apply.
-                if (endid)
+                if (indocument)
                 {
                     switch (GetUDFResultType(clsn))
                     {
