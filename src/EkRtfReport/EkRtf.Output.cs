@@ -891,13 +891,13 @@ namespace EkRtfReport
         /// <summary>
         /// Reads and discards the commands of an IIF branch that was not taken until the matching
         /// end command (endnumber with the same IIF id). It still pushes and pops placeholders so
-        /// the argument stack depth stays consistent. Only built-in functions (clsn &lt; 0) are
+        /// the argument stack depth stays consistent. Only built-in functions (udfnumber &lt; 0) are
         /// initialised. User functions are not run.
         /// </summary>
         protected internal void SkipIifPart(int endnumber, int iifcommandnumber, ref object[] ArgStack, ref int ArgStackPos, ref int ArgStackCount, ref object[] ArgStackNested, ref UInt16 MyCount, ref object[] MyCreated, ref EkRowContent RCont, ref EkRowContent RContExpr)
         {
             int nextid;
-            int clsn=0, argcnt=0, fn, clsi=0, clse;
+            int udfnumber=0, argcnt=0, argnumber, iifnumber=0, mainudfnumber;
             do
             {
                 CmReadItemInfo();
@@ -954,7 +954,7 @@ namespace EkRtfReport
 						}
                     case ItemExecuteUdf:
                         {
-                            CmReadExecuteUDFItem(out clsn, out argcnt, out clsi, out fn, out clse);
+                            CmReadExecuteUDFItem(out udfnumber, out argcnt, out iifnumber, out argnumber, out mainudfnumber);
 
 
                             // The top argcnt stack entries become the call's arguments, with the
@@ -966,9 +966,9 @@ namespace EkRtfReport
                                 ArgStackNested[i] = ArgStack[ArgStackPos - argcnt + i + 1];
                             }
 
-                            if (clsn < 0)
+                            if (udfnumber < 0)
                             {
-                                this.InitFunctions(clsn, ArgStackNested, argcnt, ref RContExpr.Field);
+                                this.InitFunctions(udfnumber, ArgStackNested, argcnt, ref RContExpr.Field);
                             }
 
                             ArgStackNested = null;
@@ -994,7 +994,7 @@ namespace EkRtfReport
 
 
 
-            } while (!((clsn == endnumber) && (clsi == iifcommandnumber)));
+            } while (!((udfnumber == endnumber) && (iifnumber == iifcommandnumber)));
         }
 
 		/// <summary>
@@ -1015,7 +1015,7 @@ namespace EkRtfReport
 			object[] MyCreated = new object[0];
 			object[] ArgStackNested = new object[0];
 			object ReturnVar;
-			int ArgStackPos, ArgStackCount, clsn = 0, argcnt, fn, clsi, clse;
+			int ArgStackPos, ArgStackCount, udfnumber = 0, argcnt, argnumber, iifnumber, mainudfnumber;
 			string s;
 			int[] iifstack = new int[0];
 
@@ -1190,7 +1190,7 @@ namespace EkRtfReport
 
                         case ItemExecuteUdf:
                             {
-                                CmReadExecuteUDFItem(out clsn, out argcnt, out clsi, out fn, out clse);
+                                CmReadExecuteUDFItem(out udfnumber, out argcnt, out iifnumber, out argnumber, out mainudfnumber);
 
                                 Array.Resize(ref ArgStackNested, argcnt);
 
@@ -1204,7 +1204,7 @@ namespace EkRtfReport
                                 // The result holder is created to match the function's declared
                                 // result type. For udfrImage it starts as null and ExecUDF is
                                 // expected to assign it.
-                                switch (this.GetUDFResultType(clsn))
+                                switch (this.GetUDFResultType(udfnumber))
                                 {
                                     case EkUDFResultType.udfrNil:
                                         {
@@ -1237,11 +1237,11 @@ namespace EkRtfReport
 											}
                                     default:
                                         {
-                                            throw new Exception("Result type defined in function" + UDFList.Functions[clsn].FunctionName + " is not supported");
+                                            throw new Exception("Result type defined in function" + UDFList.Functions[udfnumber].FunctionName + " is not supported");
                                         }
                                 }
                                 
-                                ExecUDF(clsn, ArgStackNested, argcnt, ref ReturnVar, ref R.Field);
+                                ExecUDF(udfnumber, ArgStackNested, argcnt, ref ReturnVar, ref R.Field);
 
                                 ArgStackNested = null;
                                 ArgStackPos = ArgStackPos - argcnt;
@@ -1255,7 +1255,7 @@ namespace EkRtfReport
 
                                 // IIF branch markers (-67 and -68) leave the placeholder slot
                                 // empty and do not store a result.
-                                if ((clsn != -67) && (clsn != -68))
+                                if ((udfnumber != -67) && (udfnumber != -68))
                                 {
                                     ArgStack[ArgStackPos] = ReturnVar;
                                 }
@@ -1263,17 +1263,17 @@ namespace EkRtfReport
                                 // When the IIF condition is true, its id is pushed so the later
                                 // else marker knows to skip. When it is false, the true branch is
                                 // skipped now.
-                                if (clsn == -66)
+                                if (udfnumber == -66)
                                 {
                                     if (((EkReportVariable)ReturnVar).AsBoolean)
                                     {
                                         iifstackpos++;
                                         Array.Resize(ref iifstack, iifstackpos + 1);
-                                        iifstack[iifstackpos] = clsi;
+                                        iifstack[iifstackpos] = iifnumber;
                                     }
                                     else
                                     {
-                                        SkipIifPart(-67, clsi, ref ArgStack, ref ArgStackPos, ref ArgStackCount, ref ArgStackNested, ref i, ref MyCreated, ref RDataCol, ref R);
+                                        SkipIifPart(-67, iifnumber, ref ArgStack, ref ArgStackPos, ref ArgStackCount, ref ArgStackNested, ref i, ref MyCreated, ref RDataCol, ref R);
                                     }
 
                                 }
@@ -1282,12 +1282,12 @@ namespace EkRtfReport
 
                                 if (iifstackpos > -1)
                                 {
-                                    if (Array.IndexOf(iifstack, clsi) > -1) satisfy = true;
+                                    if (Array.IndexOf(iifstack, iifnumber) > -1) satisfy = true;
                                 }
 
-                                if ((clsn == -67) && (satisfy))
+                                if ((udfnumber == -67) && (satisfy))
                                 {
-                                    SkipIifPart(-68, clsi, ref ArgStack, ref ArgStackPos, ref ArgStackCount, ref ArgStackNested, ref i, ref MyCreated, ref RDataCol, ref R);
+                                    SkipIifPart(-68, iifnumber, ref ArgStack, ref ArgStackPos, ref ArgStackCount, ref ArgStackNested, ref i, ref MyCreated, ref RDataCol, ref R);
                                 }
 
                                 break;
@@ -1312,7 +1312,7 @@ namespace EkRtfReport
                 // only side effects and ManageResult apply.
                 if (indocument)
                 {
-                    switch (GetUDFResultType(clsn))
+                    switch (GetUDFResultType(udfnumber))
                     {
 
                         case EkUDFResultType.udfrNil:
