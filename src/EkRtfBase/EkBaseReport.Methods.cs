@@ -513,10 +513,10 @@ namespace EkRtfBase
         protected internal void CmReadItemInfo()
         {
             EkCmArrayList f = FCmStream;
-            FCmLastId = (int)f.Read();
+            FCmLastId = f.Read();
             FCmLastFpnt = Pnt;
-            int fpnt = (int)f.Read();
-            FCmSkip = (int)f.Read();
+            int fpnt = f.Read();
+            FCmSkip = f.Read();
             Pnt = fpnt;
         }
 
@@ -532,7 +532,7 @@ namespace EkRtfBase
 
         protected internal void CmReadItemPos()
         {
-            FCmPos = (int)FCmStream.Read();
+            FCmPos = FCmStream.Read();
         }
 
 
@@ -619,7 +619,7 @@ namespace EkRtfBase
 
         protected internal virtual void CmReadRawItem(ref string s)
         {
-            int n = (int)CmStream.Read();
+            int n = CmStream.Read();
             s = CmGetString(n);
             CmReadItemPos();
         }
@@ -651,9 +651,9 @@ namespace EkRtfBase
         protected internal virtual void CmReadScanItem(ref string OutStr, ref string SPar, ref ushort n)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
             CmReadItemPos();
@@ -676,9 +676,9 @@ namespace EkRtfBase
         protected internal virtual void CmReadScanWhileItem(ref string OutStr, ref string SPar, ref ushort n)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
             CmReadItemPos();
@@ -708,12 +708,12 @@ namespace EkRtfBase
         protected internal virtual void CmReadIfItem(ref string OutStr, ref string SPar, ref ushort n, ref bool elseflag)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
-            elseflag = ((int)f.Read() == 1);
+            elseflag = (f.Read() == 1);
             CmReadItemPos();
         }
 
@@ -732,9 +732,9 @@ namespace EkRtfBase
         protected internal virtual void CmReadScanEntryItem(ref string OutStr, ref string SPar, ref ushort n)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
             CmReadItemPos();
@@ -757,9 +757,9 @@ namespace EkRtfBase
         protected internal virtual void CmReadScanFooterItem(ref string OutStr, ref string SPar, ref ushort n)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
             CmReadItemPos();
@@ -781,9 +781,9 @@ namespace EkRtfBase
         protected internal virtual void CmReadEndScanItem(ref string OutStr, ref string SPar, ref ushort n)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
             CmReadItemPos();
@@ -806,9 +806,9 @@ namespace EkRtfBase
         protected internal virtual void CmReadEndIfItem(ref string OutStr, ref string SPar, ref ushort n)
         {
             EkCmArrayList f = CmStream;
-            int idx = (int)f.Read();
+            int idx = f.Read();
             OutStr = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             SPar = CmGetString(idx);
             n = (ushort)f.Read();
             CmReadItemPos();
@@ -932,15 +932,15 @@ namespace EkRtfBase
             EkCmArrayList f = CmStream;
             EkRowContent fc;
             fc = new EkRowContent();
-            int idx = (int)f.Read();
+            int idx = f.Read();
             fc.stestf = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.Dalias = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.Field = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.sout = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.fmt.FmtNumber = idx;
 
             switch (idx)
@@ -952,15 +952,15 @@ namespace EkRtfBase
                 case 4:
                 case 7:
                 case 8:
-                    fc.fmt.Precision = (int)f.Read();
-                    fc.fmt.Decimals = (int)f.Read();
+                    fc.fmt.Precision = f.Read();
+                    fc.fmt.Decimals = f.Read();
                     break;
                 case 5: 
-                    fc.fmt.ImgFmt = (int)f.Read();
+                    fc.fmt.ImgFmt = f.Read();
                     f.Read();
                     break;
                 case 9: 
-                    fc.fmt.NDtStr = (int)f.Read();
+                    fc.fmt.NDtStr = f.Read();
                     f.Read();
                     break;
 				case 6:
@@ -971,12 +971,12 @@ namespace EkRtfBase
                     break;
             }
 
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.ftype  = EkRtfBase.int2rctypes(idx);
-            fc.NField = (int)f.Read();
-            idx = (int)f.Read();
+            fc.NField = f.Read();
+            idx = f.Read();
             fc.DefinedType  = EkRtfBase.int2rctypes(idx);
-            fc.Defined = ((int)f.Read() == 1);
+            fc.Defined = (f.Read() == 1);
 
             FieldContent = fc;
 
@@ -1050,15 +1050,15 @@ namespace EkRtfBase
             EkCmArrayList f = CmStream;
             EkRowContent fc;
             fc = new EkRowContent();
-            int idx = (int)f.Read();
+            int idx = f.Read();
             fc.stestf = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.Dalias = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.Field = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.sout = CmGetString(idx);
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.fmt.FmtNumber = idx;
             switch (idx)
             {
@@ -1069,15 +1069,15 @@ namespace EkRtfBase
                 case 4:
                 case 7:
                 case 8:
-                    fc.fmt.Precision = (int)f.Read();
-                    fc.fmt.Decimals = (int)f.Read();
+                    fc.fmt.Precision = f.Read();
+                    fc.fmt.Decimals = f.Read();
                     break;
                 case 5: 
-                    fc.fmt.ImgFmt = (int)f.Read();
+                    fc.fmt.ImgFmt = f.Read();
                     f.Read();
                     break;
                 case 9: 
-                    fc.fmt.NDtStr = (int)f.Read();
+                    fc.fmt.NDtStr = f.Read();
                     f.Read();
                     break;
                 case 6:
@@ -1087,15 +1087,15 @@ namespace EkRtfBase
                     f.Read();
                     break;
             }
-            idx = (int)f.Read();
+            idx = f.Read();
             fc.ftype = EkRtfBase.int2rctypes(idx);
-            fc.NField = (int)f.Read();
-            idx = (int)f.Read();
+            fc.NField = f.Read();
+            idx = f.Read();
             fc.DefinedType = EkRtfBase.int2rctypes(idx);
-            fc.Defined = ((int)f.Read() == 1);
+            fc.Defined = (f.Read() == 1);
             
-            InDocument = ((int)f.Read() == 1);
-            IsManage = ((int)f.Read() == 1);
+            InDocument = (f.Read() == 1);
+            IsManage = (f.Read() == 1);
             ScanNum = (ushort)f.Read();
 
             FieldContent = fc;
@@ -1132,11 +1132,11 @@ namespace EkRtfBase
         protected internal virtual void CmReadExecuteUDFItem(out int udfnumber, out int parcount, out int iifnumber, out int argnumber, out int mainudfnumber)
         {
             EkCmArrayList f = CmStream;
-            udfnumber = (int)f.Read();
-            parcount = (int)f.Read();
-            iifnumber = (int)f.Read();
-            argnumber = (int)f.Read();
-            mainudfnumber = (int)f.Read();    
+            udfnumber = f.Read();
+            parcount = f.Read();
+            iifnumber = f.Read();
+            argnumber = f.Read();
+            mainudfnumber = f.Read();    
             CmReadItemPos();
         }
     
