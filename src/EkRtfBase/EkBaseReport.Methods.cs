@@ -28,8 +28,8 @@ namespace EkRtfBase
             if (!AdjustCurrencyFormat) return;
 
             if (String.Compare(AFormat.CurrencySymbol, CurrencyString) != 0) AFormat.CurrencySymbol = CurrencyString;
-            if (AFormat.CurrencyPositivePattern != (int)CurrencyFormat) AFormat.CurrencyPositivePattern = CurrencyFormat;
-            if (AFormat.CurrencyNegativePattern != (int)NegCurrFormat) AFormat.CurrencyNegativePattern = NegCurrFormat;
+            if (AFormat.CurrencyPositivePattern != CurrencyFormat) AFormat.CurrencyPositivePattern = CurrencyFormat;
+            if (AFormat.CurrencyNegativePattern != NegCurrFormat) AFormat.CurrencyNegativePattern = NegCurrFormat;
         }
 
 		#region extended FormatBuf etc
@@ -254,7 +254,7 @@ namespace EkRtfBase
                              params string[] Args)
 		{
 			StringBuilder B = new StringBuilder(((Format != null ? Format.Length : 0) * 2));
-			uint i = FormatBuf(ref B,Format,(uint)(Format != null ? Format.Length : 0),Args);
+			FormatBuf(ref B,Format,(uint)(Format != null ? Format.Length : 0),Args);
 			Result = B.ToString();
 		}
 
@@ -475,8 +475,7 @@ namespace EkRtfBase
         /// </summary>
         protected internal int CmStoreString(ref string s)
         {
-            int len = (FCmStrings != null ? FCmStrings.Length : 0) - 1;
-            int result = len + 1;
+            int result = (FCmStrings != null ? FCmStrings.Length : 0);
             Array.Resize<string>(ref FCmStrings, result + 1);
             FCmStrings[result] = s;
             return result;
@@ -2712,7 +2711,7 @@ namespace EkRtfBase
 
                 // Values whose magnitude needs Precision or more digits (|log10| ≥ Precision)
                 // switch to scientific notation.
-                if (Math.Abs(d) >= (double)Precision)
+                if (Math.Abs(d) >= Precision)
 				{
 					s = "0." + EkRtfBase.StringOfChar('#', Precision - 1) + "E-0";
 				}
@@ -2723,7 +2722,7 @@ namespace EkRtfBase
 					// digits. For example, Precision 5 with value 123.4 gives 5-2-1 = 2 decimals.
 					// Below 1 the zeros after the point are added: 0.0125 at Precision 4 gives
 					// 4+2-1 = 5.
-					DigNum = (int)((double)Precision - System.Math.Floor(d) - 1);
+					DigNum = (int)(Precision - System.Math.Floor(d) - 1);
 
 					if ((Format == EkFloatFormat.ffGeneral))
 					{
