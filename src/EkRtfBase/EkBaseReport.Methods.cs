@@ -1637,7 +1637,7 @@ namespace EkRtfBase
 				bool endnumber = false;
 				bool numberflag = true;
 				bool notnumber;
-				bool flagret = false;
+				bool inquote = false;
 
                 char ch = ex[0];
 				switch (ch)
@@ -1651,7 +1651,7 @@ namespace EkRtfBase
 						notnumber = !EkRtfBase.Digit(ch); break;
 				}
 
-                char actualsymbol;
+                char prevch;
                 int p;
 				// A number scan reads digits, one '.', and an exponent with an optional sign. If
 				// the token ends on a non-digit it is not a number and scanning moves on.
@@ -1659,34 +1659,34 @@ namespace EkRtfBase
 				{
 					for (p = 2; p <= exprlen; p++)
 					{
-						actualsymbol = ch;
+						prevch = ch;
 						ch = ex[p - 1];
 						l = p;
 						if (!flexp)
 						{
-                            if ((EkRtfBase.Digit(actualsymbol) || p == 2) && !flpnt && (EkRtfBase.Digit(ch) || ch == '.' || ch == 'E' || ch == 'e')) continue;
-							if ((EkRtfBase.Digit(actualsymbol) || p == 2) && flpnt && (EkRtfBase.Digit(ch) || ch == 'E' || ch == 'e')) continue;
-							if (actualsymbol == '.' && !flpnt && EkRtfBase.Digit(ch))
+                            if ((EkRtfBase.Digit(prevch) || p == 2) && !flpnt && (EkRtfBase.Digit(ch) || ch == '.' || ch == 'E' || ch == 'e')) continue;
+							if ((EkRtfBase.Digit(prevch) || p == 2) && flpnt && (EkRtfBase.Digit(ch) || ch == 'E' || ch == 'e')) continue;
+							if (prevch == '.' && !flpnt && EkRtfBase.Digit(ch))
 							{
 								flpnt = true; 
 								continue;
 							}
 
-							if ((actualsymbol == 'E' || actualsymbol == 'e') && (EkRtfBase.Digit(ch) || ch == '+' || ch == '-'))
+							if ((prevch == 'E' || prevch == 'e') && (EkRtfBase.Digit(ch) || ch == '+' || ch == '-'))
 							{
 								flexp = true; 
 								continue;
 							}
-							if (!EkRtfBase.Digit(actualsymbol)) numberflag = false;
+							if (!EkRtfBase.Digit(prevch)) numberflag = false;
 							endnumber = true;	 
 							break;
 						}
 
-                        if (EkRtfBase.Digit(actualsymbol) && EkRtfBase.Digit(ch)) flsign = true; else
-							if (!flsign && !fdigsgn && (actualsymbol == '+' || actualsymbol == '-') && EkRtfBase.Digit(ch)) fdigsgn = true; 
+                        if (EkRtfBase.Digit(prevch) && EkRtfBase.Digit(ch)) flsign = true; else
+							if (!flsign && !fdigsgn && (prevch == '+' || prevch == '-') && EkRtfBase.Digit(ch)) fdigsgn = true; 
 						else 
 						{
-                            if (!EkRtfBase.Digit(actualsymbol)) numberflag = false; 
+                            if (!EkRtfBase.Digit(prevch)) numberflag = false; 
 							endnumber = true; 
 							break;
 						}
@@ -1710,27 +1710,27 @@ namespace EkRtfBase
 				}
 
                 //ищем строку
-                char ch2;
+                char quote;
                 
 				// A quoted string runs up to its matching right quote. If no right quote is found,
 				// 3 is returned. A complete string drops through to the identifier checks below,
 				// which only run when the token starts with a letter.
 				if (exprlen > 1 && LeftQuote(ex[0]))
 				{
-					flagret = false; 
-					ch2 = ' ';
+					inquote = false; 
+					quote = ' ';
 		
 					for (p = 1; p <= exprlen; p++)
 					{
 						ch = ex[p - 1];
-						if (!flagret && LeftQuote(ch))
+						if (!inquote && LeftQuote(ch))
 						{
-							flagret = true; 
-							ch2 = ch;
+							inquote = true; 
+							quote = ch;
 						}
-						else if (flagret && RightQuote(ch2, ch))
+						else if (inquote && RightQuote(quote, ch))
 						{
-							flagret = false; 
+							inquote = false; 
 							nextfield = EkRtfBase.Copy(ex, 1, p); 
 							tail = "";
 
@@ -1739,29 +1739,29 @@ namespace EkRtfBase
 						}
 					}
 		
-					if (!flagret)
+					if (!inquote)
 					{
 						return 3;
 					}
 				}
 		
-				actualsymbol = ex[0];
-				ch = actualsymbol;
+				prevch = ex[0];
+				ch = prevch;
 				l = 1;
 				numberflag = true;
 				endnumber = false;
 		
-				if (EkRtfBase.Letter(actualsymbol) || Letter192_255(actualsymbol) || actualsymbol == '_')
+				if (EkRtfBase.Letter(prevch) || Letter192_255(prevch) || prevch == '_')
 				{
 					for (p = 2; p <= exprlen; p++)
 					{
-						actualsymbol = ch;
+						prevch = ch;
 						ch = ex[p - 1];
 						l = p;
 
 						if (!(EkRtfBase.Letter(ch) || Letter192_255(ch) || ch == '_' || ch == ' ' || EkRtfBase.Digit(ch)))
 						{
-							if (actualsymbol == ' ') numberflag = false;
+							if (prevch == ' ') numberflag = false;
 							endnumber = true;
 							break;
 						}
@@ -1788,27 +1788,27 @@ namespace EkRtfBase
 					// inside quotes. For example, "SUM(a,(b))+1" gives "SUM(a,(b))" with tail
 					// "+1".
 					if (endnumber && ch == '(' && exprlen > l &&
-                        (EkRtfBase.Letter(actualsymbol) || Letter192_255(actualsymbol) || actualsymbol == '_' || EkRtfBase.Digit(actualsymbol))
+                        (EkRtfBase.Letter(prevch) || Letter192_255(prevch) || prevch == '_' || EkRtfBase.Digit(prevch))
 						)
 					{
 						bool parmsflag = true;
 		
 						int leftcnt=1;
-						flagret = false; 
-						ch2 = ' ';
+						inquote = false; 
+						quote = ' ';
 						l++;
                         for (p = l; p <= exprlen; p++)
                         {
                             ch = ex[p - 1];
                                 l = p;
-                                if (!flagret && LeftQuote(ch))
+                                if (!inquote && LeftQuote(ch))
                                 {
-                                    flagret = true;
-                                    ch2 = ch;
+                                    inquote = true;
+                                    quote = ch;
                                 }
-                                else if (flagret)
+                                else if (inquote)
                                 {
-                                    if (RightQuote(ch2, ch)) flagret = false;
+                                    if (RightQuote(quote, ch)) inquote = false;
                                 }
                                 else
                                 {
@@ -1830,9 +1830,9 @@ namespace EkRtfBase
 						}
 					}
 
-					if (endnumber && (ch == ':' || ch == '.') && (EkRtfBase.Letter(actualsymbol) || Letter192_255(actualsymbol) || actualsymbol == '_' || EkRtfBase.Digit(actualsymbol)))
+					if (endnumber && (ch == ':' || ch == '.') && (EkRtfBase.Letter(prevch) || Letter192_255(prevch) || prevch == '_' || EkRtfBase.Digit(prevch)))
 					{
-						char cch = ch; 
+						char sep = ch; 
 						if (exprlen > l) ch = ex[l];						
                         if (exprlen > l && (EkRtfBase.Letter(ch) || Letter192_255(ch) || ch == '_' || EkRtfBase.Digit(ch)))
 						{
@@ -1867,7 +1867,7 @@ namespace EkRtfBase
 									if (l < exprlen) tail = EkRtfBase.Copy(ex, l + 1, exprlen - l);
 								}
 
-								if (cch == ':')
+								if (sep == ':')
 								{
                                     result = -2;
 								} 
@@ -1878,7 +1878,7 @@ namespace EkRtfBase
 
                                 // With DotAsColon the first '.' is rewritten to ':', so "A.Name"
                                 // is returned as "A:Name" with code -2.
-                                if (DotAsColon && cch == '.')
+                                if (DotAsColon && sep == '.')
                                 {
                                     result = -2;
                                     int repPnt = EkRtfBase.Pos(".", nextfield);
@@ -1921,7 +1921,7 @@ namespace EkRtfBase
 									nextfield = EkRtfBase.Copy(ex, 1, l); 
 									tail = "";
 									if (l < exprlen) tail = EkRtfBase.Copy(ex, l + 1, exprlen - l);
-									if (cch == ':')
+									if (sep == ':')
 									{
 										result = -2;
 									} else 
@@ -1929,7 +1929,7 @@ namespace EkRtfBase
                                         result = -1;
 									}
 
-                                    if (DotAsColon && cch == '.')
+                                    if (DotAsColon && sep == '.')
                                     {
                                         result = -2;
                                         int repPnt = EkRtfBase.Pos(".", nextfield);
