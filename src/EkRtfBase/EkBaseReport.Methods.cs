@@ -1963,7 +1963,7 @@ namespace EkRtfBase
 		{
 			int LeftBracketCount, k;
 			string s, arg, next, nextop, oldnextop, rest, errpos, nextfunction, ident;
-			bool unary, throwaway, oper;
+			bool unary, afteroperand, oper;
 			string result;
 			char ch;
 
@@ -1983,7 +1983,7 @@ namespace EkRtfBase
 				oldnextop = " ";
 				arg = "";
 				rest = "";
-				throwaway = false; 
+				afteroperand = false; 
 				oper = true; 
 				unary = true;
 	
@@ -2012,7 +2012,7 @@ namespace EkRtfBase
 					//включить следующий операнд
 					if (oper)
 					{
-						if (throwaway) throw new Exception("Cannot process an expression: " + ex + errpos + s + " operation expected");
+						if (afteroperand) throw new Exception("Cannot process an expression: " + ex + errpos + s + " operation expected");
 						if (String.Compare(nextop, ")") == 0) throw new Exception("Cannot process an expression: " + ex + errpos + s + " operation expected");
 						s = s + next;
 						myex.Add(next, true, 0, false, false, false, 0, kwdtype);
@@ -2021,7 +2021,7 @@ namespace EkRtfBase
 					} 
 					else //включить следующую операцию
 					{
-						if (throwaway)
+						if (afteroperand)
 						{
 							if (String.Compare(nextop, "!") == 0 || String.Compare(nextop, "(") == 0)
 							{
@@ -2029,7 +2029,7 @@ namespace EkRtfBase
 							}
 						}
 
-						if (!throwaway)
+						if (!afteroperand)
 						{
 							//транслируем следующую операцию, действуя по синтаксическим правилам
 							
@@ -2274,7 +2274,7 @@ namespace EkRtfBase
                     { 
 						ch = arg[0];
 						rest = arg;
-						throwaway = oper;
+						afteroperand = oper;
 						switch (ch)
 						{
 							case '*':
@@ -2381,25 +2381,25 @@ namespace EkRtfBase
 				kwdtype = 0;	
                 ident = "";
 
-				for (int ch2 = 0; ch2 < newex.Count; ch2++)
+				for (int PostP = 0; PostP < newex.Count; PostP++)
 				{
-					if (newex.get_Operand(ch2).IsOperand)
+					if (newex.get_Operand(PostP).IsOperand)
 					{
-						argstack.Push(newex.get_Operand(ch2));
+						argstack.Push(newex.get_Operand(PostP));
 					} 
 					else 
 					{
-                        EkRtfBase.EkIdentToInt(newex.get_Operand(ch2).Text, ref kwdtype, FEkRules.EkMathIDs);
+                        EkRtfBase.EkIdentToInt(newex.get_Operand(PostP).Text, ref kwdtype, FEkRules.EkMathIDs);
                         EkRtfBase.EkIntToIdent(kwdtype, ref ident, FEkRules.EkSysIDs);
 						nextfunction = nextfunction + ident + '(';
 
 						// Arguments are popped in reverse order, so "a-b" is emitted with b before
 						// a.
-						for (k = 1; k <= newex.get_Operand(ch2).ArgsNeed; k++)
+						for (k = 1; k <= newex.get_Operand(PostP).ArgsNeed; k++)
 						{
 							nextfunction += argstack.Pop().Text; 
 							
-							if (k < newex.get_Operand(ch2).ArgsNeed) nextfunction = nextfunction + ',';
+							if (k < newex.get_Operand(PostP).ArgsNeed) nextfunction = nextfunction + ',';
 						}
 
 						nextfunction = nextfunction + ')';
