@@ -2456,9 +2456,9 @@ namespace EkRtfBase
                 fs.Close();
 				Flent = bytesread;
 			} 
-			catch (IOException ID)
+			catch (IOException ex)
 			{
-				throw new Exception("Can't read report template from file: " + FInFile + " Error: " + ID.Message);
+				throw new Exception("Can't read report template from file: " + FInFile + " Error: " + ex.Message);
 			}
 			if (bytesread < FileSize) 
 				throw new Exception("Can't read report template from file: " + FInFile);
@@ -2582,7 +2582,7 @@ namespace EkRtfBase
         /// </summary>
         protected internal bool CheckUdfFormat(ref int udfnumber, ref EkFieldFormat infmtvar)
         {
-            bool cufvar = false;
+            bool result = false;
 
             EkUDFResultType udfrt = EkUDFResultType.udfrNil;
 
@@ -2599,11 +2599,11 @@ namespace EkRtfBase
 
                 if (infmtvar.FmtNumber>0 && !ResultTypeInFormatsArgType(ref FEkFormats.EkBaseFormatsArr[infmtvar.FmtNumber].ArgType, udfrt))
                 {
-                    cufvar = false;
+                    result = false;
                 } 
                 else
                 {
-                    cufvar = true;
+                    result = true;
                 }
             }
 
@@ -2612,15 +2612,15 @@ namespace EkRtfBase
                 EkUDFResultType rt = UDFList.Functions[udfnumber].ResultType;
 				if (infmtvar.FmtNumber > 0 && !ResultTypeInFormatsArgType(ref FEkFormats.EkBaseFormatsArr[infmtvar.FmtNumber].ArgType, rt))
                 {
-                    cufvar = false;
+                    result = false;
                 } 
                 else
                 {
-                    cufvar = true;
+                    result = true;
                 }
             }
 
-            return cufvar;
+            return result;
         }
 
 
