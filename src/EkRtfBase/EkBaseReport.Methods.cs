@@ -1394,9 +1394,8 @@ namespace EkRtfBase
                     {
                         bool precflag = false;
                         int j;
-                        string arg, subarg;
+                        string arg;
                         int prec=0;
-                        string subarg2;
                         int dec=0;
                         ArrayList arglist = new ArrayList();
                         if (SplitArgs(EkRtfBase.Copy(s, b + 1, c - b - 1), ref arglist))
@@ -1439,10 +1438,8 @@ namespace EkRtfBase
 
                             if (EkRtfBase.Pos(":", arg) > 1)
                             {
-                                subarg = EkRtfBase.Copy(arg, 1, EkRtfBase.Pos(":", arg) - 1);
-                                prec = Convert.ToInt32(subarg);
-                                subarg2 = EkRtfBase.Copy(arg, EkRtfBase.Pos(":", arg) + 1, arg.Length);
-                                dec = Convert.ToInt32(subarg2);
+                                prec = Convert.ToInt32(EkRtfBase.Copy(arg, 1, EkRtfBase.Pos(":", arg) - 1));
+                                dec = Convert.ToInt32(EkRtfBase.Copy(arg, EkRtfBase.Pos(":", arg) + 1, arg.Length));
                             }
                             else
                             {
