@@ -1368,8 +1368,7 @@ namespace EkRtfBase
 		{
             EkFieldFormat result = new EkFieldFormat(0, 18, 2, 0, 0);
 
-            string S = s;
-            int cnt = (S != null ? S.Length : 0);
+            int cnt = (s != null ? s.Length : 0);
 
             if (cnt != 0)
             {
@@ -1377,9 +1376,7 @@ namespace EkRtfBase
                 while ((p < cnt) && EkRtfBase.Letter(s[p - 1])) p++;
                 if (s[p - 1] == '(' && (p < cnt - 1) && s[cnt - 1] == ')')
                 {
-                    int b = p;
-                    int c = cnt;
-                    string ls = s.Substring(0, b - 1).ToUpper();
+                    string ls = s.Substring(0, p - 1).ToUpper();
                     int i = 0;
                     for (; i < FEkFormats.EkBaseFormatsArr.Length; i++)
                     {
@@ -1398,7 +1395,7 @@ namespace EkRtfBase
                         int prec=0;
                         int dec=0;
                         ArrayList arglist = new ArrayList();
-                        if (SplitArgs(EkRtfBase.Copy(s, b + 1, c - b - 1), ref arglist))
+                        if (SplitArgs(EkRtfBase.Copy(s, p + 1, cnt - p - 1), ref arglist))
                         {
                             j = arglist.Count;
                             if (j < FEkFormats.EkBaseFormatsArr[result.FmtNumber].ArgMin)
