@@ -294,10 +294,10 @@ namespace EkRtfBase
         /// </summary>
         internal static bool EkIntToIdent(int Int, ref string Ident, params EkIdentMapEntry[] Map)
         {
-            foreach (EkIdentMapEntry IntToIdent in Map)
-                if (IntToIdent.Value == Int)
+            foreach (EkIdentMapEntry a in Map)
+                if (a.Value == Int)
                 {
-                    Ident = IntToIdent.Name;
+                    Ident = a.Name;
                     return true;
                 }
             return false;
