@@ -168,8 +168,8 @@ namespace EkRtfBase
 
 		public void FreeVar(string Name)
 		{
-			EkReportVariable T = VarList[Name] as EkReportVariable;
-			if (T == null)
+			EkReportVariable v = VarList[Name] as EkReportVariable;
+			if (v == null)
 				throw new Exception("Can't delete variable " + Name + " - variable doesn't exists");
 			VarList.Remove(Name);
 		}
