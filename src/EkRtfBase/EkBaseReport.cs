@@ -104,8 +104,7 @@ namespace EkRtfBase
             /// </summary>
             protected internal bool Letter192_255(char ch)
             {
-                string str = new String(ch, 1);
-                byte b = FWriteEncoding.GetBytes(str)[0];
+                byte b = FWriteEncoding.GetBytes(new String(ch, 1))[0];
                 if (b > 191 && b <= 255) return true;
                 else return false;
             }
