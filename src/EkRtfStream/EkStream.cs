@@ -117,7 +117,7 @@ namespace EkRtfStream
 				UInt16 FBytesRead = (UInt16)FStream.Read(FBuffer.Mem, 0, 100);
 				if (FBytesRead > 0)
 				{
-					Char FChar = (Char)FBuffer[0];
+					Char FChar = FBuffer[0];
 					Char FTempChar;
 					switch (FChar) 
 					{
@@ -132,7 +132,7 @@ namespace EkRtfStream
 						case '\\':
 							if (FBytesRead > 1)
 							{
-								FTempChar = (Char)FBuffer[1];
+								FTempChar = FBuffer[1];
 								if (EkRtfBase.EkRtfBase.Letter(FTempChar))
 								{
 									// FCount is one-based: buffer index FCount - 1 is the
@@ -145,7 +145,7 @@ namespace EkRtfStream
 										FLastRead += FTempChar;
 										FCount++;
 										if (FCount <= FBytesRead)
-											FTempChar = (Char)FBuffer[FCount - 1];
+											FTempChar = FBuffer[FCount - 1];
 										else 
 											FTempChar = (Char)0;
 									}
@@ -157,7 +157,7 @@ namespace EkRtfStream
 										FLastParam += '-';
 										FCount++;
 										if (FCount <= FBytesRead)
-											FTempChar = (Char)FBuffer[FCount - 1];
+											FTempChar = FBuffer[FCount - 1];
 										else 
 											FTempChar = (Char)0;
 									}
@@ -166,7 +166,7 @@ namespace EkRtfStream
 										FLastParam += FTempChar;
 										FCount++;
 										if (FCount <= FBytesRead)
-											FTempChar = (Char)FBuffer[FCount - 1];
+											FTempChar = FBuffer[FCount - 1];
 										else 
 											FTempChar = (Char)0;
 									}
@@ -347,7 +347,7 @@ namespace EkRtfStream
 						FBytesReadByGroup = FStream.Read(FBufArray[FBlockNum].Mem, 0, FBlockSize);
 						do 
 						{
-							char FChar = (char)FBufArray[FBlockNum][FIndex];
+							char FChar = FBufArray[FBlockNum][FIndex];
 							// A brace preceded by a backslash is an escaped literal and does not
 							// change the nesting level; an escaped backslash escapes nothing after it.
 							if (FChar == '{' && FPreChar != '\\') FLevel ++;
@@ -419,7 +419,7 @@ namespace EkRtfStream
 						FBytesReadByGroup = FStream.Read(Block.Mem, 0, FBlockSize);
 						do 
 						{
-							char FChar = (char)Block[FIndex];
+							char FChar = Block[FIndex];
 							if (FChar == '{' && FPreChar != '\\') FLevel ++;
 							if (FChar == '}' && FPreChar != '\\') FLevel --;
 							FIndex ++;
@@ -475,7 +475,7 @@ namespace EkRtfStream
 						FBytesReadByGroup = FStream.Read(Block.Mem, 0, FBlockSize);
 						do 
 						{
-							char FChar = (char)Block[FBytesReadByBlock];
+							char FChar = Block[FBytesReadByBlock];
 							if (FChar == '{' && FPreChar != '\\') FLevel ++;
 							if (FChar == '}' && FPreChar != '\\') FLevel --;
 							FBytesReadByBlock ++;
@@ -570,14 +570,14 @@ namespace EkRtfStream
 					do
 					{
 						Char c = ' '; // search the next "{"
-						while( !(c == '{' || FIndex >= Count) ) c = (Char)Buffer[FIndex++];
+						while( !(c == '{' || FIndex >= Count) ) c = Buffer[FIndex++];
 						if (c == '{') 
 						{
 							string FTemp = "{";
 							int FDepth = 1;
 							while( !(FDepth <= 0 || FIndex >= Count ) )
 							{
-								c = (Char)Buffer[FIndex++];
+								c = Buffer[FIndex++];
 								FTemp += c;
 								if (c == '{') FDepth ++; 
 								if (c == '}') FDepth --;
@@ -621,7 +621,7 @@ namespace EkRtfStream
 					FTemp = "";
 					while( !(c == ';' || FIndex >= Count) ) 
 					{
-						c = (Char)Buffer[FIndex++];
+						c = Buffer[FIndex++];
 						FTemp += c;
 					}
 					if (c == ';')
@@ -655,14 +655,14 @@ namespace EkRtfStream
 					do
 					{
 						Char c = ' ';// search next "{"
-						while( !(c == '{' || FIndex >= Count) ) c = (Char)Buffer[FIndex++];
+						while( !(c == '{' || FIndex >= Count) ) c = Buffer[FIndex++];
 						if (c == '{') 
 						{
 							string FTemp = "{";
 							int FDepth = 1;
 							while( !(FDepth <= 0 || FIndex >= Count ) )
 							{
-								c = (Char)Buffer[FIndex++];
+								c = Buffer[FIndex++];
 								FTemp += c;
 								if (c == '{') FDepth ++; 
 								if (c == '}') FDepth --;
