@@ -242,8 +242,7 @@ namespace EkRtfStream
 					}
 					// The advance equals the length of the text, which assumes one byte per
 					// character of the token.
-					int FBytesReadByKeyWord = FLastRead.Length;
-					FStream.Position = FStreamPos + FBytesReadByKeyWord;
+					FStream.Position = FStreamPos + FLastRead.Length;
 				}
 			}
 			finally
@@ -965,8 +964,7 @@ namespace EkRtfStream
 					// The "{" is held in FPreWrite so that a block action can still discard it.
 					case EKkwType.kwOpen: // write before this "{" and set "{"
 						Push();
-						string tt = FPreWrite;
-						if (((object)tt != null ? tt.Length : 0) > 0)
+						if ((null != FPreWrite ? FPreWrite.Length : 0) > 0)
 						{
 							Byte[] Bytes = FOwner.FWriteEncoding.GetBytes(FPreWrite);
 							FOutStream.Write(Bytes, 0, Bytes.Length);
