@@ -253,14 +253,14 @@ namespace EkRtfStream
 		}
 
 		/// <summary>
-		/// Searches forward for FTests; on success it leaves the stream at the match start, and
+		/// Searches forward for Pattern; on success it leaves the stream at the match start, and
 		/// otherwise it restores the start position. An empty or too-long pattern returns false
 		/// without moving.
 		/// </summary>
-		protected internal bool SeekStr(string FTests) // go to the next portion of text
+		protected internal bool SeekStr(string Pattern) // go to the next portion of text
 		{
 			Int32 FBlockNum = -1;
-			Int32 FStrLen = (null != FTests ) ? FTests.Length : 0;
+			Int32 FStrLen = (null != Pattern ) ? Pattern.Length : 0;
 			bool FFound = false;
 			int FStreamPos = (int)FStream.Position;
 			if (!(FStrLen == 0 || FSize < FStrLen))
@@ -274,12 +274,12 @@ namespace EkRtfStream
 					int FBytesRead = FStream.Read(FBuffer.Mem, 0, FBlockSize + FStrLen - 1);
 					for(FIndex = 0; ( (FIndex + (FStrLen - 1)) < FBytesRead ); FIndex ++)
 					{
-						if (FTests[0] == FBuffer[FIndex])
+						if (Pattern[0] == FBuffer[FIndex])
 						{
 							FFound = true;
 							for (int FTestIndex = 1; ( FTestIndex <= (FStrLen - 1) ); FTestIndex++) 
 							{
-								if (FTests[1 + (FTestIndex - 1)] != FBuffer[FIndex + FTestIndex])
+								if (Pattern[1 + (FTestIndex - 1)] != FBuffer[FIndex + FTestIndex])
 								{
 									FFound = false;
 									break;
