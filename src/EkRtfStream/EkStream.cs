@@ -458,7 +458,7 @@ namespace EkRtfStream
 			int FLevel = 0;
 			int FBytesReadByGroup = 0;
 			char FPreChar = (char)32;
-			int FIndex = -1;
+			int FBlockNum = -1;
 			int FBytesReadByBlock = 0;
 			if (FStream.Position < FSize)
 			{
@@ -470,7 +470,7 @@ namespace EkRtfStream
 					while(FStream.Position < FSize) 
 					{
 						FBytesReadByBlock = 0;
-						FIndex ++;
+						FBlockNum ++;
 						FBytesReadByGroup = FStream.Read(Block.Mem, 0, FBlockSize);
 						do 
 						{
@@ -491,10 +491,10 @@ namespace EkRtfStream
 					{
 						if (FBytesReadByGroup > 0)
 						{
-							// FIndex counts the blocks read minus one, so the length equals the
+							// FBlockNum counts the blocks read minus one, so the length equals the
 							// full blocks before the last one plus the bytes scanned in that last
 							// block.
-							EkRtfBase.EkRtfBase.CopyStream(FStream, FOutStream, FIndex * FBlockSize + FBytesReadByBlock);
+							EkRtfBase.EkRtfBase.CopyStream(FStream, FOutStream, FBlockNum * FBlockSize + FBytesReadByBlock);
 							FFound = true;
 						}
 					}
