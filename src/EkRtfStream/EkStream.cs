@@ -834,21 +834,21 @@ namespace EkRtfStream
 		protected internal bool ProcessKeyWord() // process a keyword
 		{
 			bool result = true;
-			int FContainer;
-			EKkwActionMethod FaType;
-			UInt16 FTempProc;
-			FContainer = FindKeyWord();
-			if (FContainer == -1) 
+			int FKwIndex;
+			EKkwActionMethod FAction;
+			UInt16 FProc;
+			FKwIndex = FindKeyWord();
+			if (FKwIndex == -1) 
 			{
-				FaType = EKkwActionMethod.amSkip;
-				FTempProc = 0;
+				FAction = EKkwActionMethod.amSkip;
+				FProc = 0;
 			}
 			else
 			{
-				FaType = EkRtfStream.kwtable[FContainer].a;
-				FTempProc = EkRtfStream.kwtable[FContainer].proc;
+				FAction = EkRtfStream.kwtable[FKwIndex].a;
+				FProc = EkRtfStream.kwtable[FKwIndex].proc;
 			}
-			switch(FaType)
+			switch(FAction)
 			{
 				case EKkwActionMethod.amSkip:
 					// An unknown keyword followed by a space is replaced by "\r" so that adjacent
@@ -862,13 +862,13 @@ namespace EkRtfStream
 					Write(FLastRead);
 					break;
 				case EKkwActionMethod.amSaveChange: // write last read with changes on destination
-					ProcessSaveChange(FTempProc);
+					ProcessSaveChange(FProc);
 					break;
 				case EKkwActionMethod.amSaveRun:
-					ProcessSaveRun(FTempProc);
+					ProcessSaveRun(FProc);
 					break;
 				case EKkwActionMethod.amSkipRun: 
-					ProcessSkipRun(FTempProc);
+					ProcessSkipRun(FProc);
 					break;
 				case EKkwActionMethod.amSkipBlock:
 					ProcessSkipBlock();
@@ -877,7 +877,7 @@ namespace EkRtfStream
 					ProcessSaveBlock();
 					break;
 				case EKkwActionMethod.amReadBlockRun:
-					ProcessReadBlockRun(FTempProc);
+					ProcessReadBlockRun(FProc);
 					break;
 				case EKkwActionMethod.amSkipInTable:
 					if (!FOwner.InTable)
@@ -955,11 +955,11 @@ namespace EkRtfStream
 		{
 			if (null == FOutStream) return false;
 			bool Result = true;
-			EKkwType EkRtfNext;
+			EKkwType FKwType;
 			do
 			{
-				EkRtfNext = ReadNext(); // read next pice of text
-				switch(EkRtfNext)
+				FKwType = ReadNext(); // read next pice of text
+				switch(FKwType)
 				{
 					// The "{" is held in FPreWrite so that a block action can still discard it.
 					case EKkwType.kwOpen: // write before this "{" and set "{"
@@ -994,7 +994,7 @@ namespace EkRtfStream
 						break;
 				}
 			}
-			while( EkRtfNext != EKkwType.kwNone);
+			while( FKwType != EKkwType.kwNone);
 			return Result;
 		}
 
