@@ -136,9 +136,9 @@ namespace EkRtfStream
 				if (n > max) max = n;
 			}
 			if (pos < 0) return true;
-			string entry = Renumber(Entry.Substring(0, pos) + (max + 1).ToString() + Entry.Substring(pos + len));
+			string newEntry = Renumber(Entry.Substring(0, pos) + (max + 1).ToString() + Entry.Substring(pos + len));
 			AddRepl(old, max + 1);
-			FAdded.Add(styles.Add(entry));
+			FAdded.Add(styles.Add(newEntry));
 			return true;
 		}
 
