@@ -25,15 +25,15 @@ namespace EkFunc
         {
             // The collection is read through the shadow property so the designer sees the same
             // instance the user edits, and its back-reference gives the owning list.
-            EkUDFList foo = ((ShadowProperties["Functions"]) as EkUDFCollection).EkUDFList;
+            EkUDFList list = ((ShadowProperties["Functions"]) as EkUDFCollection).EkUDFList;
             // Only one editor form per list: an open one is brought to front instead of opening a
             // second.
-            if (foo.DesignerForm != null)
-                foo.DesignerForm.Activate();
+            if (list.DesignerForm != null)
+                list.DesignerForm.Activate();
             else
             {
                 EkFuncListForm.FunctionsForm frm = new EkFuncListForm.FunctionsForm();
-                frm.ParentComponent = foo;
+                frm.ParentComponent = list;
                 (frm.ParentComponent as EkUDFList).DesignerForm = frm;
                 frm.OwnerDesigner = this;
                 frm.Text = frm.ParentComponent.ToString() + " Functions";
