@@ -34,7 +34,7 @@ namespace EkFunc
             {
                 EkFuncListForm.FunctionsForm frm = new EkFuncListForm.FunctionsForm();
                 frm.ParentComponent = list;
-                (frm.ParentComponent as EkUDFList).DesignerForm = frm;
+                list.DesignerForm = frm;
                 frm.OwnerDesigner = this;
                 frm.Text = frm.ParentComponent.ToString() + " Functions";
                 frm.Show();
