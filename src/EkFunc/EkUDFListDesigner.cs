@@ -60,12 +60,12 @@ namespace EkFunc
         {
             if (e.NewDesigner == null)
                 return;
-            IDesignerHost host = e.NewDesigner;
+            IDesignerHost newHost = e.NewDesigner;
         }
 
         internal void ChangeService_ComponentChanged(object sender, ComponentChangedEventArgs e)
         {
-            string foo = String.Format("{0}, {1}", e.Component, e.Member);
+            string change = String.Format("{0}, {1}", e.Component, e.Member);
         }
 
         internal void ChangeService_ComponentAdded(object sender, ComponentEventArgs e)
