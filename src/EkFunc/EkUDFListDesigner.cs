@@ -160,21 +160,21 @@ namespace EkFunc
             if (referenceService == null)
                 return;
 
-            EkUDFCollection FFunctions = ShadowProperties["Functions"] as EkUDFCollection;
+            EkUDFCollection functions = ShadowProperties["Functions"] as EkUDFCollection;
 
-            EkUDFList udf_comp = FFunctions.EkUDFList;
+            EkUDFList udf_comp = functions.EkUDFList;
             // Every report in the design that still points at this list loses that link, so it
             // does not keep a disposed component.
-            Object[] ReferenctArr = referenceService.GetReferences(typeof(EkBaseReport));
+            Object[] reports = referenceService.GetReferences(typeof(EkBaseReport));
             // Remove every link to the EkUDFList component 
-            for (int I = 0; I < (ReferenctArr != null ? ReferenctArr.Length : 0); I++)
+            for (int I = 0; I < (reports != null ? reports.Length : 0); I++)
             {
-                if ( Object.Equals((ReferenctArr[I] as EkBaseReport).UDFList, udf_comp) )
-                    (ReferenctArr[I] as EkBaseReport).UDFList = null;
+                if ( Object.Equals((reports[I] as EkBaseReport).UDFList, udf_comp) )
+                    (reports[I] as EkBaseReport).UDFList = null;
             }
             // Remove the contained objects from working memory 
-            for (int I = 0; I <= FFunctions.Count - 1; I++)
-                host.DestroyComponent(FFunctions[I]);
+            for (int I = 0; I <= functions.Count - 1; I++)
+                host.DestroyComponent(functions[I]);
         }
 
     }
