@@ -128,19 +128,19 @@ namespace EkFuncListForm
             int ind = ListView1.SelectedIndices[0];
             // Already at the top; nothing to swap.
             if (ind == 0) return;
-            int ind2 = ind - 1;
+            int dest = ind - 1;
             EkFunc.EkUDFList fl = (EkFunc.EkUDFList)ParentComponent;
             // Swaps the functions and the item texts at the same two indices so both stay aligned.
             // The selection follows the moved entry.
-            EkFunc.EkUDF Swap = fl.Functions[ind2];
-            EkFunc.EkUDF Swap2 = fl.Functions[ind];
-            fl.Functions[ind] = Swap;
-            fl.Functions[ind2] = Swap2;
+            EkFunc.EkUDF displaced = fl.Functions[dest];
+            EkFunc.EkUDF moved = fl.Functions[ind];
+            fl.Functions[ind] = displaced;
+            fl.Functions[dest] = moved;
             string s = ListView1.Items[ind].Text;
-            ListView1.Items[ind].Text = ListView1.Items[ind2].Text;
-            ListView1.Items[ind2].Text = s;
-            ListView1.Items[ind2].Selected = true;
-            ListView1.Items[ind2].Focused = true;
+            ListView1.Items[ind].Text = ListView1.Items[dest].Text;
+            ListView1.Items[dest].Text = s;
+            ListView1.Items[dest].Selected = true;
+            ListView1.Items[dest].Focused = true;
         }
 
         private void DownBtn_Click(object sender, EventArgs e)
@@ -150,17 +150,17 @@ namespace EkFuncListForm
             int cnt = ListView1.Items.Count;
             // Already at the bottom; nothing to swap.
             if (ind == (cnt - 1)) return;
-            int ind2 = ind + 1;
+            int dest = ind + 1;
             EkFunc.EkUDFList fl = (EkFunc.EkUDFList)ParentComponent;
-            EkFunc.EkUDF Swap = fl.Functions[ind2];
-            EkFunc.EkUDF Swap2 = fl.Functions[ind];
-            fl.Functions[ind] = Swap;
-            fl.Functions[ind2] = Swap2;
+            EkFunc.EkUDF displaced = fl.Functions[dest];
+            EkFunc.EkUDF moved = fl.Functions[ind];
+            fl.Functions[ind] = displaced;
+            fl.Functions[dest] = moved;
             string s = ListView1.Items[ind].Text;
-            ListView1.Items[ind].Text = ListView1.Items[ind2].Text;
-            ListView1.Items[ind2].Text = s;
-            ListView1.Items[ind2].Selected = true;
-            ListView1.Items[ind2].Focused = true;
+            ListView1.Items[ind].Text = ListView1.Items[dest].Text;
+            ListView1.Items[dest].Text = s;
+            ListView1.Items[dest].Selected = true;
+            ListView1.Items[dest].Focused = true;
         }
 
         private void CloseBtn_Click(object sender, EventArgs e)
