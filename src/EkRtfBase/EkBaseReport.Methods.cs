@@ -513,7 +513,7 @@ namespace EkRtfBase
         {
             EkCmArrayList f = FCmStream;
             FCmLastId = f.Read();
-            FCmLastFpnt = Pnt;
+            FCmLastPnt = Pnt;
             int fpnt = f.Read();
             FCmSkip = f.Read();
             Pnt = fpnt;
@@ -1217,7 +1217,7 @@ namespace EkRtfBase
         {
             FCmStream.Position = 0;
             FCmLastId = -9999;
-            FCmLastFpnt = 0;
+            FCmLastPnt = 0;
             FCmPos = 0;
         }
 
@@ -1256,13 +1256,13 @@ namespace EkRtfBase
 
 		protected internal void ResetIifNumber()
 		{
-			FiifNumber = 0;
+			FIifNumber = 0;
 		}
 
 		protected internal int GetNextIifNumber()
 		{
-			FiifNumber++;
-			return FiifNumber;
+			FIifNumber++;
+			return FIifNumber;
 		}
 
         /// <summary>
@@ -2448,7 +2448,7 @@ namespace EkRtfBase
 				FileStream fs = F.Open(FileMode.Open,FileAccess.Read,FileShare.ReadWrite);
                 bytesread = fs.Read(FPFile,0,FileSize);
                 fs.Close();
-				Flent = bytesread;
+				FLent = bytesread;
 			} 
 			catch (IOException ex)
 			{
@@ -2481,7 +2481,7 @@ namespace EkRtfBase
 
 		protected internal bool FileEof()
         {
-			return FPnt > Flent;
+			return FPnt > FLent;
 		}
 
 		/// <summary>

@@ -71,7 +71,7 @@ namespace EkRtfBase
 			} catch {}
 			FTmLoaded = false;
 			FPnt = 1;
-            Flent = -1;
+            FLent = -1;
 		}
 
 		/// <summary>
@@ -84,7 +84,7 @@ namespace EkRtfBase
 			Buffer = (byte[]) Buffer.Clone();
 			if (FExecute) throw new Exception("Can't set template while executing the report");
 			FPFile = Buffer;
-			Flent = Size; 
+			FLent = Size; 
 			FTmLoaded = true;
 			FInFile = "";
 		}

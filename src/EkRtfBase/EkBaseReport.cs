@@ -49,7 +49,7 @@ namespace EkRtfBase
 
 		internal byte[] FPFile;
         internal int FPnt;
-        internal int Flent;
+        internal int FLent;
         internal int FLastBoundaryPnt;
         internal int FKwdPnt;
         internal int FSzi;
@@ -62,10 +62,10 @@ namespace EkRtfBase
         internal Stream FOutf;
         internal bool FOutfCreated;
 
-		internal int FiifNumber;
+		internal int FIifNumber;
 		internal int FCmPos;
 		internal int FCmLastId;
-        internal int FCmLastFpnt;
+        internal int FCmLastPnt;
 		internal int FCmSkip;
 
         internal EkCmArrayList FCmStream;
@@ -149,11 +149,11 @@ namespace EkRtfBase
         {
             get
             {
-                return Flent;
+                return FLent;
             }
             set
             {
-                Flent = value;
+                FLent = value;
             }
         }
 
@@ -271,7 +271,7 @@ namespace EkRtfBase
 		{
 			get
 			{
-				return FCmLastFpnt;
+				return FCmLastPnt;
 			}
 		}
 
@@ -600,7 +600,7 @@ namespace EkRtfBase
             
             FPnt = 0;
             // -1 marks "no template loaded", so FileEof (Pnt > Lent) is true right away.
-            Flent = -1;
+            FLent = -1;
             FLastBoundaryPnt = -1;
             FKwdPnt = -1;
 
@@ -617,13 +617,13 @@ namespace EkRtfBase
             FOutf = null;
             FOutfCreated = false;
 
-            FiifNumber = 0;
+            FIifNumber = 0;
 
             FCmPos = 0;
             // -9999 is the same id that CmSaveBegin writes, so a fresh stream looks as if it had
             // just passed a begin item.
             FCmLastId = -9999;
-            FCmLastFpnt = 0;
+            FCmLastPnt = 0;
             FCmSkip = 0;
 
             FCmStream = null;
