@@ -120,19 +120,19 @@ namespace EkRtfReport
 						case -25:
 							ProcessElseDefinition(ref flddescrip, ref fldnameformat, ref fldname, ref sp);
 							break;
-						case -24:
+						case ItemEndIf:
 							ProcessEndIfDefinition(ref flddescrip, ref fldnameformat, ref fldname, ref sp);
 							break;
-						case -23:
+						case ItemIf:
 							ProcessIfDefinition(ref flddescrip, ref fldnameformat, ref fldname, ref sp);
 							break;
-						case -13:
+						case ItemExpression:
 							ProcessExpression(ref flddescrip, ref fldnameformat, ref Fmt);
 							break;
-						case -12:
-						case -11:
-						case -4:
-						case -3:
+						case ItemScanFooter:
+						case ItemScanEntry:
+						case ItemEndScan:
+						case ItemScan:
 							ProcessScanDefinition(Found, ref flddescrip, ref fldnameformat, ref fldname, ref sp);
 							break;
 						case -5:
