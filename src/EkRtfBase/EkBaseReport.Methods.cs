@@ -1961,8 +1961,8 @@ namespace EkRtfBase
 			string result;
 			char ch;
 
-			EkExpression myex = new EkExpression();
-			EkExpression newex = new EkExpression();
+			EkExpression infix = new EkExpression();
+			EkExpression postfix = new EkExpression();
 			EkOperand ekop;
 
 			EkOperationStack opstack  = new EkOperationStack();
@@ -2009,7 +2009,7 @@ namespace EkRtfBase
 						if (afteroperand) throw new Exception("Cannot process an expression: " + ex + errpos + s + " operation expected");
 						if (String.Compare(nextop, ")") == 0) throw new Exception("Cannot process an expression: " + ex + errpos + s + " operation expected");
 						s = s + next;
-						myex.Add(next, true, 0, false, false, false, 0, kwdtype);
+						infix.Add(next, true, 0, false, false, false, 0, kwdtype);
 						unary = false;
 
 					} 
@@ -2259,7 +2259,7 @@ namespace EkRtfBase
 							}
 						}
 
-                        myex.Add(ekop);										
+                        infix.Add(ekop);										
 					}
 				
 					errpos = " error after ";
@@ -2326,12 +2326,12 @@ namespace EkRtfBase
 					throw new Exception("Unexpected end of expression: " + ex);
 				}
 
-				for (int PreP = 0; PreP < myex.Count; PreP++)
+				for (int PreP = 0; PreP < infix.Count; PreP++)
 				{
-					ekop = myex.get_Operand(PreP);
+					ekop = infix.get_Operand(PreP);
 					if (ekop.IsOperand)
 					{
-						newex.Add(ekop);
+						postfix.Add(ekop);
 					} 
 					else 
 					{
@@ -2350,7 +2350,7 @@ namespace EkRtfBase
 						{
 							while (opstack.Count > 0 && !(opstack.get_Operation(opstack.Count - 1).Priority < ekop.Priority))
 							{
-								newex.Add(opstack.Pop());
+								postfix.Add(opstack.Pop());
 							}
 							if (opstack.Count > 0 && String.Compare(opstack.get_Operation(opstack.Count - 1).Text,"(") == 0) opstack.Pop();
 							if (String.Compare(ekop.Text,")") != 0) opstack.Push(ekop);
@@ -2361,39 +2361,39 @@ namespace EkRtfBase
 
 				while (opstack.Count > 0)
 				{
-					newex.Add(opstack.Pop());
+					postfix.Add(opstack.Pop());
 				} 
                 
 				// A postfix sequence ending in an operand means there was no operation, for
 				// example a lone field. That case throws here.
-				if (newex.get_Operand(newex.Count - 1).IsOperand)
+				if (postfix.get_Operand(postfix.Count - 1).IsOperand)
 				{
-					throw new Exception("Operation or function name missed in expression: " + ex + ", operand: " + newex.get_Operand(newex.Count - 1).Text);
+					throw new Exception("Operation or function name missed in expression: " + ex + ", operand: " + postfix.get_Operand(postfix.Count - 1).Text);
 				}
 		
 				nextfunction=""; 
 				kwdtype = 0;	
                 ident = "";
 
-				for (int PostP = 0; PostP < newex.Count; PostP++)
+				for (int PostP = 0; PostP < postfix.Count; PostP++)
 				{
-					if (newex.get_Operand(PostP).IsOperand)
+					if (postfix.get_Operand(PostP).IsOperand)
 					{
-						argstack.Push(newex.get_Operand(PostP));
+						argstack.Push(postfix.get_Operand(PostP));
 					} 
 					else 
 					{
-                        EkRtfBase.EkIdentToInt(newex.get_Operand(PostP).Text, ref kwdtype, FEkRules.EkMathIDs);
+                        EkRtfBase.EkIdentToInt(postfix.get_Operand(PostP).Text, ref kwdtype, FEkRules.EkMathIDs);
                         EkRtfBase.EkIntToIdent(kwdtype, ref ident, FEkRules.EkSysIDs);
 						nextfunction = nextfunction + ident + '(';
 
 						// Arguments are popped in reverse order, so "a-b" is emitted with b before
 						// a.
-						for (k = 1; k <= newex.get_Operand(PostP).ArgsNeed; k++)
+						for (k = 1; k <= postfix.get_Operand(PostP).ArgsNeed; k++)
 						{
 							nextfunction += argstack.Pop().Text; 
 							
-							if (k < newex.get_Operand(PostP).ArgsNeed) nextfunction = nextfunction + ',';
+							if (k < postfix.get_Operand(PostP).ArgsNeed) nextfunction = nextfunction + ',';
 						}
 
 						nextfunction = nextfunction + ')';
@@ -2418,8 +2418,8 @@ namespace EkRtfBase
 			{
 				opstack.Free();
 				argstack.Free();
-				myex.Free();
-				newex.Free();
+				infix.Free();
+				postfix.Free();
 			}
 
 			return result;

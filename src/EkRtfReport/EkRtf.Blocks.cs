@@ -57,8 +57,8 @@ namespace EkRtfReport
 		/// </summary>
 		protected internal void CountIfBalanceEmp(ref string fldoutstr, ref string MPar, ref ushort Mn, ref bool MElseFlag)
 		{ 
-			bool s1 = false;
-			bool s2 = false;
+			bool indocument = false;
+			bool ismanage = false;
 			EkRowContent rc;
 			int tmpLevel;
 			string tmpBalance;
@@ -121,7 +121,7 @@ namespace EkRtfReport
 						tmpBalance += CountStringBalanceEmp(rc.sout);
 						break;
 					case ItemExpression:
-						CmReadExprBeginItem(ref rc, ref s1, ref s2, ref Mn);
+						CmReadExprBeginItem(ref rc, ref indocument, ref ismanage, ref Mn);
 						tmpBalance += CountStringBalanceEmp(rc.sout);
 						// Only the opening text of an expression counts. The items up to the
 						// end-expression item are stepped over unread.
@@ -205,7 +205,7 @@ namespace EkRtfReport
 		/// </summary>
 		protected internal void CountScanBalanceFull(ref string fldoutstr, ref string MPar, ref ushort Mn, ref bool MElseFlag)
 { 
-			bool s1 = false, s2 = false; 
+			bool indocument = false, ismanage = false; 
 			EkRowContent rc;
 			int stopId, tmpBalance, tmpLevel;
 			bool Break;
@@ -297,7 +297,7 @@ namespace EkRtfReport
 						tmpBalance += CountStringBalance(rc.sout);
 						break;
 					case ItemExpression:
-						CmReadExprBeginItem(ref rc, ref s1, ref s2, ref Mn);
+						CmReadExprBeginItem(ref rc, ref indocument, ref ismanage, ref Mn);
 						tmpBalance += CountStringBalance(rc.sout);
 						while (CmLastId != ItemEndExpression) { CmReadItemInfo(); CmStream.Position += CmSkip; }
 						break;
@@ -340,8 +340,8 @@ namespace EkRtfReport
 		/// </summary>
 		protected internal void CountScanBalanceEmp(ref string fldoutstr, ref string MPar, ref ushort Mn, ref bool MElseFlag)
 		{
-			bool s1 = false; 
-			bool s2 = false; 
+			bool indocument = false; 
+			bool ismanage = false; 
 			EkRowContent rc;
 			int tmpLevel = 0;
 			string s = "", tmpBalance = "";
@@ -402,7 +402,7 @@ namespace EkRtfReport
 						tmpBalance += CountStringBalanceEmp(rc.sout);
 						break;
 					case ItemExpression:
-						CmReadExprBeginItem(ref rc, ref s1, ref s2, ref Mn);
+						CmReadExprBeginItem(ref rc, ref indocument, ref ismanage, ref Mn);
 						tmpBalance += CountStringBalanceEmp(rc.sout);
 						while (CmLastId != ItemEndExpression) { CmReadItemInfo(); CmStream.Position += CmSkip; }
 						break;
@@ -484,8 +484,8 @@ namespace EkRtfReport
 		/// </summary>
 		protected internal void InitSkipUDF()
 		{
-			bool s1 = false;
-			bool s2 = false;
+			bool indocument = false;
+			bool ismanage = false;
 			EkRowContent rc, tmpResult;
 			rc = new EkRowContent();
 			tmpResult = new EkRowContent();
@@ -500,9 +500,9 @@ namespace EkRtfReport
 			Array.Resize(ref tmpArgsArray, 0);
 			localsSize = 0;
 			Array.Resize(ref localsArray, 0);
-			s1 = false;
+			indocument = false;
 			Mn = 0;
-			CmReadExprBeginItem(ref rc, ref s1, ref s2, ref Mn);
+			CmReadExprBeginItem(ref rc, ref indocument, ref ismanage, ref Mn);
 			Scs.SetCurrentScan(Mn);
 			try {
 				do {
